@@ -1,0 +1,11 @@
+namespace Aggregator.Agent.Plugins
+{
+    internal enum SecurityUpdatesSeverity
+    {
+        None = 0,
+        Critical,
+        Important,
+        Moderate,
+        Low
+    }
+}

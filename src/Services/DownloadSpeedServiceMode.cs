@@ -1,0 +1,8 @@
+namespace Aggregator.Agent.Services
+{
+    public enum DownloadSpeedServiceMode
+    {
+        Off = 0,
+        Speedtest
+    }
+}

@@ -1,0 +1,7 @@
+namespace Aggregator.Agent.Services
+{
+    public interface IAgentNotificationObserver
+    {
+        void OnNotify(AgentNotificationArgs args);
+    }
+}

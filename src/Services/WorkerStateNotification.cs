@@ -1,0 +1,9 @@
+namespace Aggregator.Agent.Services
+{
+    public enum WorkerStateNotification
+    {
+        None = 0,
+        Start,
+        End
+    }
+}

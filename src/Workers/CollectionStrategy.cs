@@ -1,0 +1,8 @@
+namespace Aggregator.Agent.Workers
+{
+    internal enum CollectionStrategy
+    {
+        Parallel = 0,
+        Serial
+    }
+}

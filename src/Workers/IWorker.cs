@@ -1,0 +1,9 @@
+namespace Aggregator.Agent.Workers
+{
+    public interface IWorker
+    {
+        void Initialize();
+        void Start();
+        void Stop();
+    }
+}
