@@ -18,7 +18,7 @@ namespace Aggregator.Agent
         private readonly IWorker pyUpdateWorker = new PythonUpdateWorker();
         private readonly IWorker icmpNetworkCheckWorker = new IcmpNetworkWorker();
         private readonly IWorker demWorker = new DemCheckWorker();
-        private readonly IWorker remoteDownloadWorker = new RemoteUpdateWorker();
+        private readonly IWorker remoteDownloadWorker = DependencyRegistry.Resolve<CounterMeasuresRefreshPluginsWorker>();
 
         private readonly List<IWorker> workers = new List<IWorker>();
         private readonly List<IServiceHost> hosts = new List<IServiceHost>();

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Aggregator.Agent.Core.Plugins;
 using Aggregator.Agent.InformationProviders;
 using Aggregator.Agent.Plugins;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Aggregator.Agent
 {

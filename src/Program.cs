@@ -14,9 +14,11 @@ using Aggregator.Agent.Metrics;
 using Aggregator.Agent.Plugins;
 using Aggregator.Agent.Services;
 using log4net;
-using Microsoft.Practices.Unity;
+using Unity;
 using Topshelf;
 using Log = log4net.ILog;
+
+[assembly: log4net.Config.XmlConfigurator(ConfigFile = "log4net.config", Watch = true)]
 
 namespace Aggregator.Agent
 {
@@ -115,7 +117,7 @@ namespace Aggregator.Agent
             ServiceLocator.Instance.AddService<IIcmpNetworkService>(IcmpNetworkService.Instance);
             ServiceLocator.Instance.AddService<IAgentUpdateService>(new AgentUpdateService());
 
-            DependencyRegistry.Container.RegisterType<IPluginFactory, SimplePluginFactory>();
+            DependencyRegistry.Container.RegisterSingleton<IPluginFactory, SimplePluginFactory>();
             DependencyRegistry.Container.RegisterType<IPlugin, PerformanceMonitorPlugin>("perfmon");
             DependencyRegistry.Container.RegisterType<IPlugin, FilePlugin>("files");
             DependencyRegistry.Container.RegisterType<IPlugin, TCPPlugin>("tcp");

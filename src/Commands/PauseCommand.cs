@@ -1,6 +1,6 @@
 using System;
 using Aggregator.Agent.Core.Commands;
-using Aggregator.Agent.Core.ComponentModel.Attributes;
+using Aggregator.Agent.DEM.Plugins;
 using Aggregator.Agent.Context;
 
 namespace Aggregator.Agent.Commands

@@ -1,5 +1,5 @@
 using Aggregator.Agent.Core.Commands;
-using Aggregator.Agent.Core.Utilities;
+using Aggregator.Agent.DEM.Plugins;
 using System.Reflection;
 
 namespace Aggregator.Agent.Commands
@@ -18,7 +18,7 @@ namespace Aggregator.Agent.Commands
 
         public ICommand Create(string name)
         {
-            return GetItem(name);
+            return GetCommand(name);
         }
     }
 }

@@ -1,5 +1,5 @@
 using Aggregator.Agent.Core.Commands;
-using Aggregator.Agent.Core.ComponentModel.Attributes;
+using Aggregator.Agent.DEM.Plugins;
 using Aggregator.Agent.Context;
 using System;
 

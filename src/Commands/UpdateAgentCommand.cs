@@ -1,6 +1,6 @@
 using Aggregator.Agent.Core.Commands;
 using Aggregator.Agent.Core.ComponentModel;
-using Aggregator.Agent.Core.ComponentModel.Attributes;
+using Aggregator.Agent.DEM.Plugins;
 using System.Timers;
 using Services = Aggregator.Agent.Services;
 

@@ -1,5 +1,5 @@
 using Aggregator.Agent.Context;
-using Aggregator.Agent.Core.Extensions;
+using Aggregator.Agent.Extensions;
 
 namespace Aggregator.Agent.DEM
 {

@@ -6,7 +6,6 @@ using Aggregator.Agent.Core.ComponentModel;
 using Aggregator.Agent.DEM.Plugins;
 using Aggregator.Agent.Services;
 using log4net;
-using Microsoft.Practices.ObjectBuilder2;
 using Newtonsoft.Json;
 
 

@@ -7,5 +7,7 @@ namespace Aggregator.Agent.DEM
     internal interface IPythonBridge : Aggregator.Agent.Core.ComponentModel.IServiceHost
     {
         string Check(IEnumerable<Core.MonitorSchedule> schedules);
+        void Update();
+        IEnumerable<System.Tuple<string, System.Version>> Components { get; }
     }
 }

@@ -33,7 +33,7 @@ namespace Aggregator.Agent.InformationProviders
 		/// <returns>True when this result matches a query</returns>
 		public bool Match(ServiceNameType type, string name)
 		{
-			if (type == ServiceNameType.Unknown)
+			if (type == ServiceNameType.None)
 				return false;
 
 			return type == ServiceNameType.Service ? MatchProperty(Name, name) : MatchProperty(DisplayName, name);

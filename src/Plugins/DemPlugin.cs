@@ -24,7 +24,7 @@ namespace Aggregator.Agent.Plugins
 
 		public Worker Assigned { get; set; }
 
-		private volatile List<WlanQueryResult> wlanInfo;
+		private volatile List<WlanQueryResult> wlanInfo = new List<WlanQueryResult>();
 
 		public void OnWorkEvent(WorkerEventArgs args)
 		{

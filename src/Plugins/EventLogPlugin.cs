@@ -15,7 +15,7 @@ namespace Aggregator.Agent.Plugins
 		private static readonly log4net.ILog Log = log4net.LogManager.GetLogger("EventLogPlugin");
 		private readonly EventLogQueryHelper helper = new EventLogQueryHelper();
 		private volatile EventLogQueryCache queryCache;
-		public Worker Assigned { get; set; }
+		public Worker Assigned { get; set; } = Worker.Collection;
 
 		public void OnWorkEvent(WorkerEventArgs args)
 		{

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Aggregator.Agent.Core;
 using Aggregator.Agent.Core.Plugins;
 using System.IO;
 using log4net;

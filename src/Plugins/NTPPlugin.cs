@@ -6,7 +6,6 @@ using Aggregator.Agent.Core.Plugins;
 using Aggregator.Agent.Context;
 using Aggregator.Agent.Core;
 using log4net;
-using Microsoft.Practices.ObjectBuilder2;
 
 namespace Aggregator.Agent.Plugins
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Aggregator.Agent.Core;
 using Aggregator.Agent.Core.Extensions;
 using Aggregator.Agent.Core.Plugins;
 using log4net;

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Management.Automation;
 using Aggregator.Agent.Context;
 using Aggregator.Agent.Core.ComponentModel;
+using Aggregator.Agent.Core;
 using Aggregator.Agent.Core.Plugins;
 using Aggregator.Agent.Plugins.Synthetic;
 using log4net;

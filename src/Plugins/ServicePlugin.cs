@@ -40,6 +40,7 @@ namespace Aggregator.Agent.Plugins
 
             _servicesInformationProvider = servicesInformationProvider;
 
+            Assigned = Worker.Collection;
             ServiceLocator.Instance.GetService<IWorkerNotificationService>().Register(this);
         }
 

@@ -6,7 +6,6 @@ using Aggregator.Agent.Core;
 using Aggregator.Agent.Utilities;
 using System.Text.RegularExpressions;
 using Aggregator.Agent.Services;
-using Aggregator.Agent.Core.Serialization;
 using Aggregator.Agent.Context;
 using log4net;
 using Microsoft.Win32;

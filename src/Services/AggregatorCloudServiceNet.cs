@@ -10,7 +10,6 @@ using log4net;
 using Aggregator.Agent.Core;
 using Aggregator.Agent.Core.ComponentModel;
 using Aggregator.Agent.Services;
-using Aggregator.Agent.Core.Exceptions;
 using Aggregator.Agent.Context;
 using Aggregator.Agent.Core.Services;
 

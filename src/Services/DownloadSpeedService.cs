@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using Aggregator.Agent.Context;
-using Aggregator.Agent.Utility;
 using log4net;
 using SpeedTest.Net.Helpers;
 

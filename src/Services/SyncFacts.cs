@@ -8,6 +8,7 @@ using Aggregator.Agent.Context;
 using Aggregator.Agent.Core.ComponentModel;
 using Aggregator.Agent.Core.Installer;
 using Aggregator.Agent.Core.SystemInfo;
+using Aggregator.Agent.DEM;
 using Aggregator.Agent.InformationProviders;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;

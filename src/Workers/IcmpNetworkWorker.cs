@@ -58,6 +58,7 @@ namespace Aggregator.Agent.Workers
             {
                 lastCollectionTime = startCollection;
                 timer.Interval = Math.Max(10 * 1000, TimerInterval - DateTime.UtcNow.Subtract(startCollection).TotalMilliseconds);
+                timer.Start();
             }
         }
     }

@@ -122,15 +122,24 @@ namespace Aggregator.Agent.Workers
         {
             var serviceSnapshot = ServiceInfo.Update();
 
-            var processSnapshot = GetProcessSnapshot();
+            var processSnapshot = GetProcessSnapshot().ToList();
             var sampleTime = DateTime.UtcNow;
-            var memorySnapshot = new MemorySnapshot();
+            MemorySnapshot memorySnapshot = null;
+            try
+            {
+                memorySnapshot = new MemorySnapshot();
+            }
+            catch (Exception ex)
+            {
+                Log.ErrorFormat("Top worker could not read the memory status: {0}", ex.Message);
+            }
 
             foreach (Process process in processSnapshot)
             {
                 var sample = Get(process, sampleTime);
                 sample.Sample(process, sampleTime, memorySnapshot);
             }
+            sampleTable.Keys.Except(processSnapshot.Select(each => each.Id)).ToList().ForEach(id => sampleTable.Remove(id));
 
             var result = new TopAverageResult(sampleTime);
             result.Analyze(sampleTable, serviceSnapshot);

@@ -17,12 +17,16 @@ namespace Aggregator.Agent.DEM.Plugins
             DiscoverItems(assembly);
         }
 
+        protected GenericCachingFactory()
+        {
+        }
+
         public T GetCommand(string command)
         {
             return commandCache.ContainsKey(command) ? commandCache[command] : default(T);
         }
 
-        private void DiscoverItems(Assembly assembly)
+        protected void DiscoverItems(Assembly assembly)
         {
             Type cacheType = typeof(T);
             try

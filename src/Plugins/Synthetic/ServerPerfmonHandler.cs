@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using Aggregator.Agent.Core;
 using Aggregator.Agent.Core.ComponentModel;
-using Aggregator.Agent.Core.Serialization;
 using Newtonsoft.Json;
 using Aggregator.Agent.Context;
 

@@ -1,0 +1,9 @@
+using System;
+
+namespace Aggregator.Agent.Core.ComponentModel
+{
+    public interface IIcmpNetworkService
+    {
+        int Collect(DateTime collectionTime);
+    }
+}

@@ -1,0 +1,8 @@
+namespace Aggregator.Agent.Core.ComponentModel
+{
+    public interface IServiceHost
+    {
+        void Start();
+        void Shutdown();
+    }
+}

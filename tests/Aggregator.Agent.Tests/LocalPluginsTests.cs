@@ -1,0 +1,211 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Aggregator.Agent.Context;
+using Aggregator.Agent.Core;
+using Aggregator.Agent.Core.EventLog;
+using Aggregator.Agent.Core.Plugins;
+using Aggregator.Agent.Plugins;
+using Aggregator.Agent.Services;
+using Aggregator.Agent.Workers;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Aggregator.Agent.Tests
+{
+    public class LocalPluginsTests
+    {
+        private static readonly Random Ids = new Random();
+
+        private static IPlugin Plugin(string name, JObject settings = null)
+        {
+            Agent.Load(settings ?? new JObject());
+            return DependencyRegistry.Resolve<IPlugin>(name);
+        }
+
+        private static PluginResource Resource(string plugin, string category, string label, string textKey)
+        {
+            return new PluginResource { PluginName = plugin, Category = category, Label = label, ResourceTextKey = textKey, Unit = "percent" };
+        }
+
+        private static PluginResourceSchedule Schedule(string option, string textKey = "x.y")
+        {
+            return new PluginResourceSchedule(Ids.Next(100000, 999999), textKey) { Option = option };
+        }
+
+        private static long[] CpuTicks()
+        {
+            var fields = File.ReadLines("/proc/stat").First().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(long.Parse).ToArray();
+            return new[] { fields[3] + fields[4], fields.Sum() };
+        }
+
+        private static void Broadcast(WorkerStateNotification state, DateTime utc, params PluginResourceSchedule[] schedules)
+        {
+            ServiceLocator.Instance.GetService<IWorkerNotificationService>().Broadcast(new WorkerEventArgs(state, Worker.Collection, utc) { Schedules = schedules });
+        }
+
+        [Fact]
+        public void PerfmonProcessorTimeMatchesProcStatAndUnknownCounterFails()
+        {
+            var plugin = Plugin("perfmon");
+            var resource = Resource("perfmon", "Processor", "% Processor Time", "cpu");
+            var schedule = Schedule("_Total");
+            plugin.CollectMetric(resource, schedule);
+            var before = CpuTicks();
+            Thread.Sleep(2000);
+            var value = plugin.CollectMetric(resource, schedule).Value;
+            var after = CpuTicks();
+            var busy = 100.0 * (1 - (double)(after[0] - before[0]) / (after[1] - before[1]));
+            Assert.InRange(value, busy - 10, busy + 10);
+
+            var unknown = Resource("perfmon", "Processor", "No Such Counter", "nope");
+            Assert.Throws<NotSupportedException>(() => plugin.Discover(unknown));
+            Assert.Null(plugin.CollectMetric(unknown, schedule));
+        }
+
+        [Fact]
+        public void PerfCounterCacheReusesPerScheduleAndDisposesAfterCleanupWindow()
+        {
+            Agent.Load(new JObject { ["CounterCleanupWindow"] = 0 });
+            var options = new PerfCounterOptions("Processor", "% Processor Time", Schedule("_Total"), PerfCacheFlags.None, "_Total");
+            var first = PerfCounterCache.Instance.Get(ref options);
+            Assert.Same(first, PerfCounterCache.Instance.Get(ref options));
+            Broadcast(WorkerStateNotification.End, DateTime.UtcNow);
+            Assert.NotSame(first, PerfCounterCache.Instance.Get(ref options));
+        }
+
+        [Fact]
+        public void ServerBytesPerMonthAddsWithinTheMonthAndRestartsInANewOne()
+        {
+            var plugin = Plugin("perfmon");
+            var resource = Resource("perfmon", "Server", "Bytes Received", "bytes_received_per_month");
+            Directory.CreateDirectory(AgentContext.CacheDirectory);
+            var file = Path.Combine(AgentContext.CacheDirectory, "bytes_received_per_month.json");
+            Func<long> received = () => File.ReadLines("/proc/net/dev").Skip(2).Sum(line => long.Parse(line.Split(':')[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[0]));
+            foreach (var lastTime in new[] { DateTime.Now, DateTime.Now.AddMonths(-1) })
+            {
+                File.WriteAllText(file, new JObject { ["last_time"] = lastTime, ["last_counter"] = 0, ["total_bytes"] = 1e12 }.ToString());
+                var low = received();
+                var total = plugin.CollectMetric(resource, Schedule(null)).Value;
+                var carried = lastTime.Month == DateTime.Now.Month ? 1e12 : 0;
+                Assert.InRange(total, (float)(carried + low) * 0.999f, (float)(carried + received()) * 1.001f);
+            }
+        }
+
+        [Fact]
+        public void ProcessPluginCountsAndReadsTheWorkingSet()
+        {
+            var name = "lptsleep" + Ids.Next(1000, 9999);
+            var path = Path.Combine(Path.GetTempPath(), name);
+            File.Copy("/bin/sleep", path, true);
+            var child = Process.Start(path, "30");
+            try
+            {
+                Thread.Sleep(300);
+                var plugin = Plugin("process");
+                Assert.Contains(name, (string[])plugin.Discover(Resource("process", "Process", "Process", "count"))["options"]);
+                Assert.Equal(1f, plugin.CollectMetric(Resource("process", "Process", "Count", "count"), Schedule(name)));
+                var rss = long.Parse(File.ReadLines("/proc/" + child.Id + "/status").First(l => l.StartsWith("VmRSS:")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1]) * 1024;
+                Assert.InRange(plugin.CollectMetric(Resource("process", "Process", "Working Set", "working_set"), Schedule(name)).Value, rss * 0.9f, rss * 1.1f);
+                child.Kill();
+                child.WaitForExit();
+                Assert.Equal(0f, plugin.CollectMetric(Resource("process", "Process", "Running", "running_status"), Schedule(name)));
+            }
+            finally
+            {
+                if (!child.HasExited) child.Kill();
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void NtpUnreachablePortGivesNoValue()
+        {
+            var settings = new JObject { ["ntp"] = new JObject { ["ntp_host"] = "127.0.0.1", ["ntp_port"] = "9", ["timeout"] = "1000" } };
+            Assert.Null(Plugin("ntp", settings).CollectMetric(Resource("ntp", "NTP", "Diff", "ntp.diff"), Schedule(null)));
+        }
+
+        [Fact]
+        public void WindowsFileLogCountsNewLinesOverTheWindowAndRereadsAShrunkFile()
+        {
+            var plugin = Plugin("windows_file_log");
+            AgentContext.OpenProductKey(true).Dispose();
+            LocalStorageService.Instance.Initialize();
+            var file = Path.GetTempFileName();
+            var resource = Resource("windows_file_log", "File", "Lines", "lines");
+            var lines = Schedule(new JObject { ["log_source"] = file, ["timescale"] = 60 }.ToString());
+            var errors = Schedule(new JObject { ["log_source"] = file, ["filter"] = "ERROR", ["timescale"] = 60 }.ToString());
+            File.WriteAllText(file, "a ERROR\nb\nc ERROR ERROR\n");
+            Assert.Equal(3f, plugin.CollectMetric(resource, lines));
+            Assert.Equal(3f, plugin.CollectMetric(resource, errors));
+            File.AppendAllText(file, "d\ne ERROR\n");
+            Assert.Equal(5f, plugin.CollectMetric(resource, lines));
+            Assert.Equal(4f, plugin.CollectMetric(resource, errors));
+            File.WriteAllText(file, "f\n");
+            Assert.Equal(6f, plugin.CollectMetric(resource, lines));
+            Assert.Equal(4f, plugin.CollectMetric(resource, errors));
+            File.Delete(file);
+            Assert.Throws<NotSupportedException>(() => plugin.CollectMetric(resource, lines));
+        }
+
+        [Fact]
+        public void EventLogCountsMatchingEntriesInTheFilterWindow()
+        {
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Path.GetTempPath(), "lpt-eventlog"));
+            var source = "LptSource" + Ids.Next(1000, 9999);
+            EventLog.CreateEventSource(source, "Application");
+            EventLog.WriteEntry(source, "disk full", EventLogEntryType.Error, 1001);
+            EventLog.WriteEntry(source, "disk full again", EventLogEntryType.Error, 1001);
+            EventLog.WriteEntry(source, "disk nearly full", EventLogEntryType.Warning, 1001);
+            EventLog.WriteEntry(source, "other", EventLogEntryType.Error, 2002);
+            var plugin = Plugin("event_log");
+            Assert.Contains(source, (string[])plugin.Discover(Resource("event_log", "Event Log", "Events", "events"))["options"]);
+
+            var option = new JObject { ["log_type"] = "Application", ["log_source"] = source, ["event_id"] = 1001, ["log_severity"] = new JArray("Error"), ["timescale"] = 10 }.ToString();
+            var schedule = Schedule(option, "event_log.events");
+            var broken = Schedule("{not json", "event_log.events");
+            var now = DateTime.UtcNow.AddSeconds(1);
+            Broadcast(WorkerStateNotification.Start, now, schedule, broken);
+            Assert.Equal(2f, plugin.CollectMetric(Resource("event_log", "Event Log", "Events", "events"), schedule));
+            Broadcast(WorkerStateNotification.End, now);
+
+            var filter = EventLogFilter.FromJson(option, true);
+            Assert.Null(EventLogFilter.FromJson("{not json", true));
+            foreach (var collection in new[] { now.AddMinutes(-1), now.AddMinutes(11) })
+            {
+                using (var cache = new EventLogQueryCache(new EventLogQueryHelper(), collection))
+                {
+                    Assert.Single(cache.BuildQueries(new[] { schedule, broken }).BuildErrors);
+                    Assert.Equal(0f, cache.Query(filter));
+                }
+            }
+        }
+
+        [Fact]
+        public void TopWorkerRanksTheBusiestProcessesForTheSync()
+        {
+            Agent.Load(new JObject { ["TopWorkerSampleTime"] = 1500 });
+            var busy = Process.Start("/bin/sh", "-c \"while :; do :; done\"");
+            try
+            {
+                var worker = new TopMetricsWorker();
+                worker.Initialize();
+                worker.Start();
+                TopAverageResult result = null;
+                for (var i = 0; i < 50 && !AgentContext.Current.TopAverageResults.TryDequeue(out result); i++) Thread.Sleep(100);
+                worker.Stop();
+                Assert.NotNull(result);
+                Assert.InRange(result.Results.Count, 1, 10);
+                Assert.Equal(result.Results.OrderByDescending(each => each.AverageCpu).Select(each => each.ProcessId), result.Results.Select(each => each.ProcessId));
+                Assert.Contains(result.Results, each => each.ProcessId == busy.Id && each.AverageCpu > 10);
+            }
+            finally
+            {
+                busy.Kill();
+            }
+        }
+    }
+}

@@ -1,0 +1,107 @@
+using System;
+using System.Linq;
+using Aggregator.Agent.Commands;
+using Aggregator.Agent.Context;
+using Aggregator.Agent.Core.Metrics;
+using Aggregator.Agent.Metrics;
+using Aggregator.Agent.Services;
+using Aggregator.Agent.Workers;
+using log4net;
+using log4net.Core;
+using log4net.Repository.Hierarchy;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Aggregator.Agent.Tests
+{
+    public class SyncAndCommandTests
+    {
+        private static SyncWorker NewSyncWorker(CloudListener cloud)
+        {
+            Agent.Load(cloud);
+            var worker = DependencyRegistry.Resolve<SyncWorker>();
+            worker.Initialize();
+            return worker;
+        }
+
+        private static JObject LastSync(CloudListener cloud)
+        {
+            return JObject.Parse(cloud.Requests.Last(r => r.Item1 == "sync").Item3);
+        }
+
+        [Fact]
+        public void ResultsOfAFailedSyncGoWithTheNextGoodOne()
+        {
+            using (var cloud = new CloudListener())
+            {
+                var worker = NewSyncWorker(cloud);
+                var result = new AnalyzerResult();
+                result.Metrics.Add(new CollectedMetric(4, 1, DateTime.UtcNow));
+                AgentContext.Current.AnalyzerResults.Enqueue(result);
+
+                worker.OnTimedSyncEvent(null, null);
+                Assert.True(result.IsBackedUp);
+
+                cloud.Answers["sync"] = "{}";
+                worker.OnTimedSyncEvent(null, null);
+                worker.Stop();
+
+                Assert.Equal(2, cloud.Requests.Count(r => r.Item1 == "sync"));
+                Assert.Equal(4, (int)LastSync(cloud)["results"][0]["Metrics"][0]["schedule_id"]);
+            }
+        }
+
+        [Fact]
+        public void PausedSyncSendsNothing()
+        {
+            using (var cloud = new CloudListener())
+            {
+                var worker = NewSyncWorker(cloud);
+                new PauseCommand().Process("60");
+                worker.OnTimedSyncEvent(null, null);
+                worker.Stop();
+
+                Assert.Empty(cloud.Requests);
+            }
+        }
+
+        [Fact]
+        public void CommandsOfASyncAnswerRunAndTheirAnswersGoBack()
+        {
+            using (var cloud = new CloudListener())
+            {
+                var worker = NewSyncWorker(cloud);
+                cloud.Answers["sync"] = "{\"commands\": {\"log_level\": \"debug\", \"log_request\": \"5\", \"pause\": \"soon\", \"no_such_command\": \"1\"}}";
+                worker.OnTimedSyncEvent(null, null);
+                cloud.Answers["sync"] = "{}";
+                worker.OnTimedSyncEvent(null, null);
+                worker.Stop();
+
+                Assert.Equal(Level.Debug, ((Hierarchy)LogManager.GetRepository()).Root.Level);
+                Assert.Equal(5, JArray.Parse((string)LastSync(cloud)["command_results"]["log_request"]).Count);
+                Assert.True(AgentContext.Current.PauseSyncTill < DateTime.UtcNow);
+                ((Hierarchy)LogManager.GetRepository()).Root.Level = Level.Info;
+            }
+        }
+
+        [Fact]
+        public void SingleResultSendsOneResultASync()
+        {
+            using (var cloud = new CloudListener())
+            {
+                var worker = NewSyncWorker(cloud);
+                cloud.Answers["sync"] = "{}";
+                ServiceLocator.Instance.GetService<ICommandFactory>().Create("single_result").Process("60");
+                AgentContext.Current.AnalyzerResults.Enqueue(new AnalyzerResult());
+                AgentContext.Current.AnalyzerResults.Enqueue(new AnalyzerResult());
+
+                worker.OnTimedSyncEvent(null, null);
+                Assert.Single(LastSync(cloud)["results"]);
+                worker.OnTimedSyncEvent(null, null);
+                worker.Stop();
+
+                Assert.Single(LastSync(cloud)["results"]);
+            }
+        }
+    }
+}
