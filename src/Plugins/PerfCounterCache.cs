@@ -128,9 +128,9 @@ namespace Aggregator.Agent.Plugins
 
             lock (results)
             {
-                // find counter that matches this schedule's threshold
+                // find counter that matches this schedule's threshold and instance
                 var threshold = options.Schedule.AlertThresholdId;
-                entry = results.Find(c => c.ThresholdId == threshold);
+                entry = results.Find(c => c.ThresholdId == threshold && c.Counter.CounterName == counter && c.Counter.InstanceName == (instance ?? string.Empty));
 
                 // found an existing entry for this schedule
                 if (null != entry)

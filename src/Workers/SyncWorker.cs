@@ -84,6 +84,8 @@ namespace Aggregator.Agent.Workers
             {
                 pending.DemResults.AddRange(checks);
             }
+            pending.IcmpResults.AddRange(IcmpNetworkService.Instance.DequeueResults());
+            pending.Traceroutes.AddRange(TracerouteService.Instance.DequeueResults());
             pending.Discovery = context.DiscoveryResults ?? pending.Discovery;
             context.DiscoveryResults = null;
 
@@ -93,6 +95,8 @@ namespace Aggregator.Agent.Workers
                 Discovery = pending.Discovery,
                 Top = pending.Top,
                 DemResults = pending.DemResults,
+                IcmpResults = pending.IcmpResults,
+                Traceroutes = pending.Traceroutes,
                 CommandResults = pending.CommandResults,
                 Facts = new SyncFacts()
             };
@@ -120,6 +124,18 @@ namespace Aggregator.Agent.Workers
             if (response.MonitorScheduleChanges != null)
             {
                 MonitorScheduleManager.Instance.ProcessFromCloud(response.MonitorScheduleChanges);
+            }
+            if (response.CounterMeasuresSchedules != null && AgentContext.Current.EnableCounterMeasures)
+            {
+                CounterMeasuresService.Instance.Run(response.CounterMeasuresSchedules);
+            }
+            if (response.IcmpNetworkUpdates != null)
+            {
+                IcmpNetworkService.Instance.Update(response.IcmpNetworkUpdates);
+            }
+            if (response.Traceroutes != null)
+            {
+                TracerouteService.Instance.Schedule(response.Traceroutes);
             }
             if (response.AdminCommands != null)
             {

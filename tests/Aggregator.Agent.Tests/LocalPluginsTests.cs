@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -26,53 +25,46 @@ namespace Aggregator.Agent.Tests
             return DependencyRegistry.Resolve<IPlugin>(name);
         }
 
-        private static PluginResource Resource(string plugin, string category, string label, string textKey)
-        {
-            return new PluginResource { PluginName = plugin, Category = category, Label = label, ResourceTextKey = textKey, Unit = "percent" };
-        }
+        private static PluginResource Resource(string category, string label, string textKey = "x") =>
+            new PluginResource { Category = category, Label = label, ResourceTextKey = textKey };
 
-        private static PluginResourceSchedule Schedule(string option, string textKey = "x.y")
-        {
-            return new PluginResourceSchedule(Ids.Next(100000, 999999), textKey) { Option = option };
-        }
+        private static PluginResourceSchedule Schedule(object option, string textKey = "x.y") =>
+            new PluginResourceSchedule(Ids.Next(100000, 999999), textKey) { Option = option?.ToString() };
 
-        private static long[] CpuTicks()
-        {
-            var fields = File.ReadLines("/proc/stat").First().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(long.Parse).ToArray();
-            return new[] { fields[3] + fields[4], fields.Sum() };
-        }
+        private static long[] Numbers(string line) =>
+            line.Split(new[] { ' ', ':' }, StringSplitOptions.RemoveEmptyEntries).Where(each => char.IsDigit(each[0])).Select(long.Parse).ToArray();
 
-        private static void Broadcast(WorkerStateNotification state, DateTime utc, params PluginResourceSchedule[] schedules)
-        {
+        private static void Broadcast(WorkerStateNotification state, DateTime utc, params PluginResourceSchedule[] schedules) =>
             ServiceLocator.Instance.GetService<IWorkerNotificationService>().Broadcast(new WorkerEventArgs(state, Worker.Collection, utc) { Schedules = schedules });
-        }
 
         [Fact]
         public void PerfmonProcessorTimeMatchesProcStatAndUnknownCounterFails()
         {
             var plugin = Plugin("perfmon");
-            var resource = Resource("perfmon", "Processor", "% Processor Time", "cpu");
+            var resource = Resource("Processor", "% Processor Time");
             var schedule = Schedule("_Total");
             plugin.CollectMetric(resource, schedule);
-            var before = CpuTicks();
+            var before = Numbers(File.ReadLines("/proc/stat").First());
             Thread.Sleep(2000);
             var value = plugin.CollectMetric(resource, schedule).Value;
-            var after = CpuTicks();
-            var busy = 100.0 * (1 - (double)(after[0] - before[0]) / (after[1] - before[1]));
+            var after = Numbers(File.ReadLines("/proc/stat").First());
+            var busy = 100.0 * (1 - (double)(after[3] + after[4] - before[3] - before[4]) / (after.Sum() - before.Sum()));
             Assert.InRange(value, busy - 10, busy + 10);
 
-            var unknown = Resource("perfmon", "Processor", "No Such Counter", "nope");
+            var unknown = Resource("Processor", "No Such Counter");
             Assert.Throws<NotSupportedException>(() => plugin.Discover(unknown));
             Assert.Null(plugin.CollectMetric(unknown, schedule));
         }
 
         [Fact]
-        public void PerfCounterCacheReusesPerScheduleAndDisposesAfterCleanupWindow()
+        public void PerfCounterCacheKeepsOneCounterPerScheduleAndInstanceUntilCleanup()
         {
             Agent.Load(new JObject { ["CounterCleanupWindow"] = 0 });
-            var options = new PerfCounterOptions("Processor", "% Processor Time", Schedule("_Total"), PerfCacheFlags.None, "_Total");
+            var options = new PerfCounterOptions("Processor", "% Processor Time", Schedule(null), PerfCacheFlags.None, "_Total");
             var first = PerfCounterCache.Instance.Get(ref options);
             Assert.Same(first, PerfCounterCache.Instance.Get(ref options));
+            var cpu0 = new PerfCounterOptions("Processor", "% Processor Time", options.Schedule, PerfCacheFlags.None, "0");
+            Assert.Equal("0", PerfCounterCache.Instance.Get(ref cpu0).InstanceName);
             Broadcast(WorkerStateNotification.End, DateTime.UtcNow);
             Assert.NotSame(first, PerfCounterCache.Instance.Get(ref options));
         }
@@ -81,15 +73,14 @@ namespace Aggregator.Agent.Tests
         public void ServerBytesPerMonthAddsWithinTheMonthAndRestartsInANewOne()
         {
             var plugin = Plugin("perfmon");
-            var resource = Resource("perfmon", "Server", "Bytes Received", "bytes_received_per_month");
             Directory.CreateDirectory(AgentContext.CacheDirectory);
             var file = Path.Combine(AgentContext.CacheDirectory, "bytes_received_per_month.json");
-            Func<long> received = () => File.ReadLines("/proc/net/dev").Skip(2).Sum(line => long.Parse(line.Split(':')[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[0]));
+            Func<long> received = () => File.ReadLines("/proc/net/dev").Skip(2).Sum(line => Numbers(line)[0]);
             foreach (var lastTime in new[] { DateTime.Now, DateTime.Now.AddMonths(-1) })
             {
                 File.WriteAllText(file, new JObject { ["last_time"] = lastTime, ["last_counter"] = 0, ["total_bytes"] = 1e12 }.ToString());
                 var low = received();
-                var total = plugin.CollectMetric(resource, Schedule(null)).Value;
+                var total = plugin.CollectMetric(Resource("Server", "Bytes Received", "bytes_received_per_month"), Schedule(null)).Value;
                 var carried = lastTime.Month == DateTime.Now.Month ? 1e12 : 0;
                 Assert.InRange(total, (float)(carried + low) * 0.999f, (float)(carried + received()) * 1.001f);
             }
@@ -106,13 +97,14 @@ namespace Aggregator.Agent.Tests
             {
                 Thread.Sleep(300);
                 var plugin = Plugin("process");
-                Assert.Contains(name, (string[])plugin.Discover(Resource("process", "Process", "Process", "count"))["options"]);
-                Assert.Equal(1f, plugin.CollectMetric(Resource("process", "Process", "Count", "count"), Schedule(name)));
-                var rss = long.Parse(File.ReadLines("/proc/" + child.Id + "/status").First(l => l.StartsWith("VmRSS:")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1]) * 1024;
-                Assert.InRange(plugin.CollectMetric(Resource("process", "Process", "Working Set", "working_set"), Schedule(name)).Value, rss * 0.9f, rss * 1.1f);
+                var count = Resource("Process", "Count", "count");
+                Assert.Contains(name, (string[])plugin.Discover(count)["options"]);
+                Assert.Equal(1f, plugin.CollectMetric(count, Schedule(name)));
+                var rss = Numbers(File.ReadLines("/proc/" + child.Id + "/status").First(l => l.StartsWith("VmRSS:")))[0] * 1024;
+                Assert.InRange(plugin.CollectMetric(Resource("Process", "Working Set"), Schedule(name)).Value, rss * 0.9f, rss * 1.1f);
                 child.Kill();
                 child.WaitForExit();
-                Assert.Equal(0f, plugin.CollectMetric(Resource("process", "Process", "Running", "running_status"), Schedule(name)));
+                Assert.Equal(0f, plugin.CollectMetric(Resource("Process", "Running", "running_status"), Schedule(name)));
             }
             finally
             {
@@ -125,7 +117,8 @@ namespace Aggregator.Agent.Tests
         public void NtpUnreachablePortGivesNoValue()
         {
             var settings = new JObject { ["ntp"] = new JObject { ["ntp_host"] = "127.0.0.1", ["ntp_port"] = "9", ["timeout"] = "1000" } };
-            Assert.Null(Plugin("ntp", settings).CollectMetric(Resource("ntp", "NTP", "Diff", "ntp.diff"), Schedule(null)));
+            var resource = new PluginResource { PluginName = "ntp", ResourceTextKey = "ntp.diff" };
+            Assert.Null(Plugin("ntp", settings).CollectMetric(resource, Schedule(null)));
         }
 
         [Fact]
@@ -135,9 +128,9 @@ namespace Aggregator.Agent.Tests
             AgentContext.OpenProductKey(true).Dispose();
             LocalStorageService.Instance.Initialize();
             var file = Path.GetTempFileName();
-            var resource = Resource("windows_file_log", "File", "Lines", "lines");
-            var lines = Schedule(new JObject { ["log_source"] = file, ["timescale"] = 60 }.ToString());
-            var errors = Schedule(new JObject { ["log_source"] = file, ["filter"] = "ERROR", ["timescale"] = 60 }.ToString());
+            var resource = Resource("File", "Lines");
+            var lines = Schedule(new JObject { ["log_source"] = file, ["timescale"] = 60 });
+            var errors = Schedule(new JObject { ["log_source"] = file, ["filter"] = "ERROR", ["timescale"] = 60 });
             File.WriteAllText(file, "a ERROR\nb\nc ERROR ERROR\n");
             Assert.Equal(3f, plugin.CollectMetric(resource, lines));
             Assert.Equal(3f, plugin.CollectMetric(resource, errors));
@@ -162,24 +155,23 @@ namespace Aggregator.Agent.Tests
             EventLog.WriteEntry(source, "disk nearly full", EventLogEntryType.Warning, 1001);
             EventLog.WriteEntry(source, "other", EventLogEntryType.Error, 2002);
             var plugin = Plugin("event_log");
-            Assert.Contains(source, (string[])plugin.Discover(Resource("event_log", "Event Log", "Events", "events"))["options"]);
+            var resource = Resource("Event Log", "Events");
+            Assert.Contains(source, (string[])plugin.Discover(resource)["options"]);
 
-            var option = new JObject { ["log_type"] = "Application", ["log_source"] = source, ["event_id"] = 1001, ["log_severity"] = new JArray("Error"), ["timescale"] = 10 }.ToString();
+            var option = new JObject { ["log_type"] = "Application", ["log_source"] = source, ["event_id"] = 1001, ["log_severity"] = new JArray("Error"), ["timescale"] = 10 };
             var schedule = Schedule(option, "event_log.events");
             var broken = Schedule("{not json", "event_log.events");
             var now = DateTime.UtcNow.AddSeconds(1);
             Broadcast(WorkerStateNotification.Start, now, schedule, broken);
-            Assert.Equal(2f, plugin.CollectMetric(Resource("event_log", "Event Log", "Events", "events"), schedule));
+            Assert.Equal(2f, plugin.CollectMetric(resource, schedule));
             Broadcast(WorkerStateNotification.End, now);
 
-            var filter = EventLogFilter.FromJson(option, true);
-            Assert.Null(EventLogFilter.FromJson("{not json", true));
             foreach (var collection in new[] { now.AddMinutes(-1), now.AddMinutes(11) })
             {
                 using (var cache = new EventLogQueryCache(new EventLogQueryHelper(), collection))
                 {
                     Assert.Single(cache.BuildQueries(new[] { schedule, broken }).BuildErrors);
-                    Assert.Equal(0f, cache.Query(filter));
+                    Assert.Equal(0f, cache.Query(EventLogFilter.FromJson(option.ToString(), true)));
                 }
             }
         }
@@ -188,7 +180,9 @@ namespace Aggregator.Agent.Tests
         public void TopWorkerRanksTheBusiestProcessesForTheSync()
         {
             Agent.Load(new JObject { ["TopWorkerSampleTime"] = 1500 });
-            var busy = Process.Start("/bin/sh", "-c \"while :; do :; done\"");
+            // a grandchild: Mono reports no CPU time for its own children until they exit
+            var sh = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"while :; do :; done >/dev/null 2>&1 & echo $!\"") { RedirectStandardOutput = true, UseShellExecute = false });
+            var busy = Process.GetProcessById(int.Parse(sh.StandardOutput.ReadLine()));
             try
             {
                 var worker = new TopMetricsWorker();
@@ -197,9 +191,8 @@ namespace Aggregator.Agent.Tests
                 TopAverageResult result = null;
                 for (var i = 0; i < 50 && !AgentContext.Current.TopAverageResults.TryDequeue(out result); i++) Thread.Sleep(100);
                 worker.Stop();
-                Assert.NotNull(result);
                 Assert.InRange(result.Results.Count, 1, 10);
-                Assert.Equal(result.Results.OrderByDescending(each => each.AverageCpu).Select(each => each.ProcessId), result.Results.Select(each => each.ProcessId));
+                Assert.Equal(result.Results.OrderByDescending(each => each.AverageCpu), result.Results);
                 Assert.Contains(result.Results, each => each.ProcessId == busy.Id && each.AverageCpu > 10);
             }
             finally

@@ -71,14 +71,14 @@ namespace Aggregator.Agent.Tests
             using (var cloud = new CloudListener())
             {
                 var worker = NewSyncWorker(cloud);
-                cloud.Answers["sync"] = "{\"commands\": {\"log_level\": \"debug\", \"log_request\": \"5\", \"pause\": \"soon\", \"no_such_command\": \"1\"}}";
+                cloud.Answers["sync"] = "{\"commands\": {\"log_level\": \"debug\", \"log_request\": \"2\", \"pause\": \"soon\", \"no_such_command\": \"1\"}}";
                 worker.OnTimedSyncEvent(null, null);
                 cloud.Answers["sync"] = "{}";
                 worker.OnTimedSyncEvent(null, null);
                 worker.Stop();
 
                 Assert.Equal(Level.Debug, ((Hierarchy)LogManager.GetRepository()).Root.Level);
-                Assert.Equal(5, JArray.Parse((string)LastSync(cloud)["command_results"]["log_request"]).Count);
+                Assert.Equal("Running command log_request '2'", JArray.Parse((string)LastSync(cloud)["command_results"]["log_request"]).Last());
                 Assert.True(AgentContext.Current.PauseSyncTill < DateTime.UtcNow);
                 ((Hierarchy)LogManager.GetRepository()).Root.Level = Level.Info;
             }
@@ -101,6 +101,21 @@ namespace Aggregator.Agent.Tests
                 worker.Stop();
 
                 Assert.Single(LastSync(cloud)["results"]);
+            }
+        }
+
+        [Fact]
+        public void MetadataResyncRunsDiscoveryAgain()
+        {
+            using (var cloud = new CloudListener())
+            {
+                cloud.Answers["windows_base_config"] = "{\"resources\": [{\"plugin\": \"files\", \"textKey\": \"file.exists\"}]}";
+                Agent.Load(cloud);
+                Conductor.DiscoveryWorker = DependencyRegistry.Resolve<DiscoveryWorker>();
+
+                ServiceLocator.Instance.GetService<ICommandFactory>().Create("metadata_resync").Process();
+
+                Assert.True((bool)AgentContext.Current.DiscoveryResults["files.file.exists"]["requires_option_text_field"]);
             }
         }
     }

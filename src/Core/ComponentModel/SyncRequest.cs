@@ -28,6 +28,12 @@ namespace Aggregator.Agent.Core.ComponentModel
         [DataMember(Name = "dem_results")]
         public List<CheckResult> DemResults { get; set; } = new List<CheckResult>();
 
+        [DataMember(Name = "icmp_results")]
+        public List<Dictionary<string, object>> IcmpResults { get; set; } = new List<Dictionary<string, object>>();
+
+        [DataMember(Name = "traceroutes")]
+        public List<Dictionary<string, object>> Traceroutes { get; set; } = new List<Dictionary<string, object>>();
+
         [DataMember(Name = "command_results")]
         public Dictionary<string, string> CommandResults { get; set; } = new Dictionary<string, string>();
     }
