@@ -22,7 +22,7 @@ namespace Aggregator.Agent.Plugins
 	{
 		private static readonly ILog Log = LogManager.GetLogger(typeof(DemPlugin));
 
-		public Worker Assigned { get; set; }
+		public Worker Assigned { get; set; } = Worker.Collection;
 
 		private volatile List<WlanQueryResult> wlanInfo = new List<WlanQueryResult>();
 

@@ -20,8 +20,19 @@ namespace Aggregator.Agent.Plugins
         public Dictionary<string, object> Discover(PluginResource pluginResource)
         {
             DiscoveryLog.Debug("Performing 'ProcessPlugin' Discovery");
-            var names = Process.GetProcesses().Select(each => each.ProcessName).Distinct().OrderBy(each => each).ToArray();
-            return new Dictionary<string, object> { { "options", names } };
+            var names = new SortedSet<string>();
+            foreach (var process in Process.GetProcesses())
+            {
+                try
+                {
+                    names.Add(process.ProcessName);
+                }
+                catch (InvalidOperationException)
+                {
+                    DiscoveryLog.DebugFormat("ProcessPlugin - process {0} exited while being listed", process.Id);
+                }
+            }
+            return new Dictionary<string, object> { { "options", names.ToArray() } };
         }
 
         public Dictionary<string, string> GetConfig(PluginResource pluginResource)
@@ -55,7 +66,7 @@ namespace Aggregator.Agent.Plugins
             // Windows names the first instance after the process; Mono names each instance "<pid>/<name>".
             var pid = processes.Min(each => each.Id);
             var instance = new PerformanceCounterCategory(ProcessCategory).GetInstanceNames()
-                .FirstOrDefault(each => each == option || each == pid + "/" + option) ?? option;
+                .FirstOrDefault(each => each == option || each.StartsWith(pid + "/")) ?? option;
             var perfCounterOptions = new PerfCounterOptions(ProcessCategory, pluginResource.Label, schedule, PerfCacheFlags.WaitIfNew, instance);
             var value = PerfCounterCache.Instance.ReadNextValue(ref perfCounterOptions);
             return value.HasValue && pluginResource.Label == "% Processor Time" ? ProcessorInformation.Instance.Scale(value.Value) : value;

@@ -76,7 +76,11 @@ namespace Aggregator.Agent.Services
             if (!updates.Any()) { return AgentUpdateStatus.NoUpdate; }
             ComponentUpdateInfo serviceUpdate = GetLatestComponent(updates, "update_service");
             UpdateServiceHelper updateHelper = new UpdateServiceHelper();
-            if ((null != serviceUpdate) && (AgentUpdateStatus.Success != OnServiceUpdate(serviceUpdate, updateHelper))) { return AgentUpdateStatus.InstallFailed; }
+            if (null != serviceUpdate)
+            {
+                AgentUpdateStatus serviceStatus = OnServiceUpdate(serviceUpdate, updateHelper);
+                if (AgentUpdateStatus.Success != serviceStatus) { return serviceStatus; }
+            }
             ComponentUpdateInfo agentUpdate = GetLatestComponent(updates, "agent");
             if (null == agentUpdate) { return AgentUpdateStatus.NoUpdate; }
             if (! updateHelper.CheckStatus())

@@ -168,7 +168,24 @@ namespace Aggregator.Agent.Workers
 
         private IEnumerable<Process> GetProcessSnapshot()
         {
-            return Process.GetProcesses().Where(process => !excludeList.Contains(process.ProcessName));
+            return Process.GetProcesses().Where(process =>
+            {
+                var name = NameOf(process);
+                return name != null && !excludeList.Contains(name);
+            });
+        }
+
+        // null when the process exited while being listed
+        private static string NameOf(Process process)
+        {
+            try
+            {
+                return process.ProcessName;
+            }
+            catch (InvalidOperationException)
+            {
+                return null;
+            }
         }
     }
 }

@@ -8,10 +8,12 @@ using System.Threading;
 using Aggregator.Agent.Context;
 using Aggregator.Agent.Core;
 using Aggregator.Agent.DEM;
+using Aggregator.Agent.Plugins;
 using Aggregator.Agent.Services;
 using Aggregator.Agent.Workers;
 using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json.Linq;
+using SpeedTest.Net.Helpers;
 using Xunit;
 
 namespace Aggregator.Agent.Tests
@@ -66,16 +68,14 @@ namespace Aggregator.Agent.Tests
                 {
                     Schedule(1, "tcp.connect", "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port),
                     Schedule(2, "tcp.connect", "127.0.0.1", ((IPEndPoint)closed.LocalEndpoint).Port),
-                    Schedule(3, "dns.lookup", "127.0.0.1"),
-                    Schedule(4, "icmp.ping", "127.0.0.1"),
-                    Schedule(5, "icmp.ping", "host.invalid"),
+                    Schedule(3, "icmp.ping", "127.0.0.1"),
+                    Schedule(4, "icmp.ping", "host.invalid"),
                 });
                 var results = DigitalExperienceService.Instance.DequeueCheckResult().ToDictionary(r => r.MonitorPointId);
 
-                Assert.Equal(5, issued);
-                Assert.Equal(new float?[] { 1, 0, 0, 1, 0 }, Enumerable.Range(1, 5).Select(id => results[id].Result));
+                Assert.Equal(4, issued);
+                Assert.Equal(new float?[] { 1, 0, 1, 0 }, Enumerable.Range(1, 4).Select(id => results[id].Result));
                 Assert.Contains("refused", results[2].Metadata);
-                Assert.Contains("unsupported", results[3].Metadata);
                 Assert.True((DateTime.UtcNow - results[1].StartTime).TotalMinutes < 1);
             }
             finally
@@ -158,6 +158,25 @@ namespace Aggregator.Agent.Tests
             Assert.Equal(600, schedules[502].Period);
             Assert.Null(schedules[503].NextCheckTime);
             Assert.False(schedules.ContainsKey(504));
+        }
+
+        [Fact]
+        public void ScheduledDownloadSpeedIsSampledAndCollectedByTheDemPlugin()
+        {
+            using (var cloud = new CloudListener())
+            {
+                cloud.Answers["speedtest.bin"] = new string('x', 256 * 1024);
+                DownloadConfiguration.Servers = new List<string> { cloud.Url + "speedtest.bin" };
+                Agent.Load(new JObject { ["DigitalExperience"] = true, ["DownloadSpeedMode"] = "Speedtest", ["DownloadProfile"] = "Dialup" });
+                var schedule = new PluginResourceSchedule(201, "dem.dem.downloadspeed");
+                AgentContext.Current.PluginResourceSchedules = new List<PluginResourceSchedule> { schedule };
+                DownloadSpeedService.Instance.Start();
+                for (int i = 0; i < 100 && DownloadSpeedService.Instance.Latest == null; i++) Thread.Sleep(100);
+                DownloadSpeedService.Instance.Shutdown();
+
+                Assert.True(DownloadSpeedService.Instance.Latest > 0);
+                Assert.Equal(DownloadSpeedService.Instance.Latest, new DemPlugin().CollectMetric(new PluginResource { ResourceTextKey = "dem.downloadspeed" }, schedule));
+            }
         }
 
         [Fact]

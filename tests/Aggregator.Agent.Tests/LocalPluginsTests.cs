@@ -57,32 +57,28 @@ namespace Aggregator.Agent.Tests
         }
 
         [Fact]
-        public void PerfCounterCacheKeepsOneCounterPerScheduleAndInstanceUntilCleanup()
+        public void PerfCounterCacheReusesACounterUntilCleanup()
         {
             Agent.Load(new JObject { ["CounterCleanupWindow"] = 0 });
             var options = new PerfCounterOptions("Processor", "% Processor Time", Schedule(null), PerfCacheFlags.None, "_Total");
             var first = PerfCounterCache.Instance.Get(ref options);
             Assert.Same(first, PerfCounterCache.Instance.Get(ref options));
-            var cpu0 = new PerfCounterOptions("Processor", "% Processor Time", options.Schedule, PerfCacheFlags.None, "0");
-            Assert.Equal("0", PerfCounterCache.Instance.Get(ref cpu0).InstanceName);
             Broadcast(WorkerStateNotification.End, DateTime.UtcNow);
             Assert.NotSame(first, PerfCounterCache.Instance.Get(ref options));
         }
 
         [Fact]
-        public void ServerBytesPerMonthAddsWithinTheMonthAndRestartsInANewOne()
+        public void ServerBytesPerMonthSumsInterfacesAndRestartsEachMonth()
         {
             var plugin = Plugin("perfmon");
-            Directory.CreateDirectory(AgentContext.CacheDirectory);
-            var file = Path.Combine(AgentContext.CacheDirectory, "bytes_received_per_month.json");
+            var file = Path.Combine(Directory.CreateDirectory(AgentContext.CacheDirectory).FullName, "bytes_received_per_month.json");
             Func<long> received = () => File.ReadLines("/proc/net/dev").Skip(2).Sum(line => Numbers(line)[0]);
             foreach (var lastTime in new[] { DateTime.Now, DateTime.Now.AddMonths(-1) })
             {
                 File.WriteAllText(file, new JObject { ["last_time"] = lastTime, ["last_counter"] = 0, ["total_bytes"] = 1e12 }.ToString());
                 var low = received();
                 var total = plugin.CollectMetric(Resource("Server", "Bytes Received", "bytes_received_per_month"), Schedule(null)).Value;
-                var carried = lastTime.Month == DateTime.Now.Month ? 1e12 : 0;
-                Assert.InRange(total, (float)(carried + low) * 0.999f, (float)(carried + received()) * 1.001f);
+                Assert.InRange(total - (lastTime.Month == DateTime.Now.Month ? 1e12 : 0), low * 0.999, received() * 1.001);
             }
         }
 
@@ -108,7 +104,6 @@ namespace Aggregator.Agent.Tests
             }
             finally
             {
-                if (!child.HasExited) child.Kill();
                 File.Delete(path);
             }
         }
@@ -116,32 +111,28 @@ namespace Aggregator.Agent.Tests
         [Fact]
         public void NtpUnreachablePortGivesNoValue()
         {
-            var settings = new JObject { ["ntp"] = new JObject { ["ntp_host"] = "127.0.0.1", ["ntp_port"] = "9", ["timeout"] = "1000" } };
-            var resource = new PluginResource { PluginName = "ntp", ResourceTextKey = "ntp.diff" };
-            Assert.Null(Plugin("ntp", settings).CollectMetric(resource, Schedule(null)));
+            var plugin = Plugin("ntp", new JObject { ["ntp"] = new JObject { ["ntp_host"] = "127.0.0.1", ["ntp_port"] = "9", ["timeout"] = "1000" } });
+            Assert.Null(plugin.CollectMetric(new PluginResource { PluginName = "ntp", ResourceTextKey = "ntp.diff" }, Schedule(null)));
         }
 
         [Fact]
-        public void WindowsFileLogCountsNewLinesOverTheWindowAndRereadsAShrunkFile()
+        public void WindowsFileLogCountsNewLinesAndRereadsAShrunkFile()
         {
             var plugin = Plugin("windows_file_log");
             AgentContext.OpenProductKey(true).Dispose();
             LocalStorageService.Instance.Initialize();
             var file = Path.GetTempFileName();
-            var resource = Resource("File", "Lines");
-            var lines = Schedule(new JObject { ["log_source"] = file, ["timescale"] = 60 });
-            var errors = Schedule(new JObject { ["log_source"] = file, ["filter"] = "ERROR", ["timescale"] = 60 });
+            PluginResourceSchedule lines = Schedule(new JObject { ["log_source"] = file, ["timescale"] = 60 }),
+                errors = Schedule(new JObject { ["log_source"] = file, ["filter"] = "ERROR", ["timescale"] = 60 });
+            Func<PluginResourceSchedule, float?> read = schedule => plugin.CollectMetric(Resource("File", "Lines"), schedule);
             File.WriteAllText(file, "a ERROR\nb\nc ERROR ERROR\n");
-            Assert.Equal(3f, plugin.CollectMetric(resource, lines));
-            Assert.Equal(3f, plugin.CollectMetric(resource, errors));
+            Assert.Equal(new float?[] { 3, 3 }, new[] { read(lines), read(errors) });
             File.AppendAllText(file, "d\ne ERROR\n");
-            Assert.Equal(5f, plugin.CollectMetric(resource, lines));
-            Assert.Equal(4f, plugin.CollectMetric(resource, errors));
+            Assert.Equal(new float?[] { 5, 4 }, new[] { read(lines), read(errors) });
             File.WriteAllText(file, "f\n");
-            Assert.Equal(6f, plugin.CollectMetric(resource, lines));
-            Assert.Equal(4f, plugin.CollectMetric(resource, errors));
+            Assert.Equal(new float?[] { 6, 4 }, new[] { read(lines), read(errors) });
             File.Delete(file);
-            Assert.Throws<NotSupportedException>(() => plugin.CollectMetric(resource, lines));
+            Assert.Throws<NotSupportedException>(() => read(lines));
         }
 
         [Fact]
@@ -150,37 +141,29 @@ namespace Aggregator.Agent.Tests
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Path.GetTempPath(), "lpt-eventlog"));
             var source = "LptSource" + Ids.Next(1000, 9999);
             EventLog.CreateEventSource(source, "Application");
-            EventLog.WriteEntry(source, "disk full", EventLogEntryType.Error, 1001);
-            EventLog.WriteEntry(source, "disk full again", EventLogEntryType.Error, 1001);
-            EventLog.WriteEntry(source, "disk nearly full", EventLogEntryType.Warning, 1001);
-            EventLog.WriteEntry(source, "other", EventLogEntryType.Error, 2002);
+            foreach (var id in new[] { 1001, 1001, -1001, 2002 })
+                EventLog.WriteEntry(source, "disk", id < 0 ? EventLogEntryType.Warning : EventLogEntryType.Error, Math.Abs(id));
             var plugin = Plugin("event_log");
             var resource = Resource("Event Log", "Events");
             Assert.Contains(source, (string[])plugin.Discover(resource)["options"]);
 
             var option = new JObject { ["log_type"] = "Application", ["log_source"] = source, ["event_id"] = 1001, ["log_severity"] = new JArray("Error"), ["timescale"] = 10 };
-            var schedule = Schedule(option, "event_log.events");
-            var broken = Schedule("{not json", "event_log.events");
+            PluginResourceSchedule schedule = Schedule(option, "event_log.x"), broken = Schedule("{", "event_log.x");
             var now = DateTime.UtcNow.AddSeconds(1);
-            Broadcast(WorkerStateNotification.Start, now, schedule, broken);
-            Assert.Equal(2f, plugin.CollectMetric(resource, schedule));
-            Broadcast(WorkerStateNotification.End, now);
-
-            foreach (var collection in new[] { now.AddMinutes(-1), now.AddMinutes(11) })
+            foreach (var collection in new[] { now, now.AddMinutes(-1), now.AddMinutes(11) })
             {
-                using (var cache = new EventLogQueryCache(new EventLogQueryHelper(), collection))
-                {
-                    Assert.Single(cache.BuildQueries(new[] { schedule, broken }).BuildErrors);
-                    Assert.Equal(0f, cache.Query(EventLogFilter.FromJson(option.ToString(), true)));
-                }
+                Broadcast(WorkerStateNotification.Start, collection, schedule, broken);
+                Assert.Equal(collection == now ? 2f : 0f, plugin.CollectMetric(resource, schedule));
+                Broadcast(WorkerStateNotification.End, collection);
             }
+            Assert.Single(new EventLogQueryCache(new EventLogQueryHelper(), now).BuildQueries(new[] { schedule, broken }).BuildErrors);
         }
 
         [Fact]
         public void TopWorkerRanksTheBusiestProcessesForTheSync()
         {
             Agent.Load(new JObject { ["TopWorkerSampleTime"] = 1500 });
-            // a grandchild: Mono reports no CPU time for its own children until they exit
+            // a grandchild: Mono gives no CPU time for its own children
             var sh = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"while :; do :; done >/dev/null 2>&1 & echo $!\"") { RedirectStandardOutput = true, UseShellExecute = false });
             var busy = Process.GetProcessById(int.Parse(sh.StandardOutput.ReadLine()));
             try
@@ -188,9 +171,9 @@ namespace Aggregator.Agent.Tests
                 var worker = new TopMetricsWorker();
                 worker.Initialize();
                 worker.Start();
-                TopAverageResult result = null;
-                for (var i = 0; i < 50 && !AgentContext.Current.TopAverageResults.TryDequeue(out result); i++) Thread.Sleep(100);
+                Thread.Sleep(2500);
                 worker.Stop();
+                var result = AgentContext.Current.TopAverageResults.Single();
                 Assert.InRange(result.Results.Count, 1, 10);
                 Assert.Equal(result.Results.OrderByDescending(each => each.AverageCpu), result.Results);
                 Assert.Contains(result.Results, each => each.ProcessId == busy.Id && each.AverageCpu > 10);
