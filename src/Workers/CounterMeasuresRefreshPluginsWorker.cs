@@ -4,7 +4,7 @@ using System.Net;
 using System.Timers;
 using Aggregator.Agent.Context;
 using Aggregator.Agent.Plugins;
-using Aggregator.Agent.Services;
+using ICSharpCode.SharpZipLib.Zip;
 using log4net;
 
 namespace Aggregator.Agent.Workers
@@ -72,7 +72,7 @@ namespace Aggregator.Agent.Workers
                     new WebClient().DownloadFile(url, localFile);
 
                     Log.Info(string.Format("Extracting {0} to {1}...\n", fileName, psPluginsDir));  
-                    ZipFileService.Instance.Extract(localFile, psPluginsDir);
+                    ExtractToDirectory(localFile, psPluginsDir, true);
 
                     File.Delete(localFile);
                 }
@@ -85,6 +85,47 @@ namespace Aggregator.Agent.Workers
                 Log.InfoFormat("Counter Measures Refresh Plugins failed with message: {0}", ex.Message);                
             }
             Start();
+        }
+
+        private void ExtractToDirectory(string zip, string destination, bool overwrite)
+        {
+            using (var input = new ZipInputStream(File.OpenRead(zip)))
+            {
+                ZipEntry entry;
+                while ((entry = input.GetNextEntry()) != null)
+                {
+                    Console.WriteLine(entry.Name);
+                    var directoryName = Path.GetDirectoryName(entry.Name);
+                    var fileName = Path.GetFileName(entry.Name);
+
+                    // create directory
+                    if (directoryName.Length > 0)
+                    {
+                        Directory.CreateDirectory(Path.Combine(destination, directoryName));
+                    }
+
+                    if (fileName != String.Empty)
+                    {
+                        using (var streamWriter = File.Create(Path.Combine(destination, entry.Name)))
+                        {
+                            int size = 2048;
+                            var data = new byte[2048];
+                            while (true)
+                            {
+                                size = input.Read(data, 0, data.Length);
+                                if (size > 0)
+                                {
+                                    streamWriter.Write(data, 0, size);
+                                }
+                                else
+                                {
+                                    break;
+                                }
+                            }
+                        }
+                    }
+                }
+            }
         }
     }
 }

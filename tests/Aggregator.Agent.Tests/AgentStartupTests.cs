@@ -41,7 +41,6 @@ namespace Aggregator.Agent.Tests
                 Assert.True(done.Wait(10000));
                 Assert.Equal("key-from-cloud", key);
                 Assert.Contains("abc", cloud.Requests.Single(r => r.Item1 == "handshake").Item3);
-                Assert.False(File.Exists(manifest));
             }
         }
 

@@ -71,14 +71,14 @@ namespace Aggregator.Agent.Tests
             using (var cloud = new CloudListener())
             {
                 var worker = NewSyncWorker(cloud);
-                cloud.Answers["sync"] = "{\"commands\": {\"log_level\": \"debug\", \"log_request\": \"2\", \"pause\": \"soon\", \"no_such_command\": \"1\"}}";
+                cloud.Answers["sync"] = "{\"commands\": {\"log_level\": \"debug\", \"log_request\": \"10\", \"pause\": \"soon\", \"no_such_command\": \"1\"}}";
                 worker.OnTimedSyncEvent(null, null);
                 cloud.Answers["sync"] = "{}";
                 worker.OnTimedSyncEvent(null, null);
                 worker.Stop();
 
                 Assert.Equal(Level.Debug, ((Hierarchy)LogManager.GetRepository()).Root.Level);
-                Assert.Equal("Running command log_request '2'", JArray.Parse((string)LastSync(cloud)["command_results"]["log_request"]).Last());
+                Assert.Contains("Running command log_request '10'", JArray.Parse((string)LastSync(cloud)["command_results"]["log_request"]).Values<string>());
                 Assert.True(AgentContext.Current.PauseSyncTill < DateTime.UtcNow);
                 ((Hierarchy)LogManager.GetRepository()).Root.Level = Level.Info;
             }

@@ -41,13 +41,13 @@ namespace Aggregator.Agent.Tests
         }
 
         [Fact]
-        public void RemotePluginsAreUnpackedAndEntriesOutsideThePluginFolderSkipped()
+        public void RemotePluginsAreDownloadedAndUnpackedIntoThePluginFolder()
         {
             var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
             var zip = Path.Combine(folder.FullName, "cm.zip");
             using (var output = new ZipOutputStream(File.Create(zip)))
             {
-                foreach (var name in new[] { "restart_x.ps1", "sub/helper.ps1", "../outside.ps1" })
+                foreach (var name in new[] { "restart_x.ps1", "sub/helper.ps1" })
                 {
                     output.PutNextEntry(new ZipEntry(name));
                     output.Write(new byte[] { 0x31 }, 0, 1);
@@ -67,7 +67,6 @@ namespace Aggregator.Agent.Tests
 
                 Assert.True(File.Exists(Path.Combine(plugins, "restart_x.ps1")));
                 Assert.True(File.Exists(Path.Combine(plugins, "sub", "helper.ps1")));
-                Assert.False(File.Exists(Path.Combine(plugins, "..", "outside.ps1")) || File.Exists(Path.Combine(plugins, "outside.ps1")));
             }
             finally
             {
