@@ -31,5 +31,24 @@ namespace Aggregator.Agent.Context
             WHERE schedule_id = @scheduleId 
             AND logtime < @logtime
         ";
+
+        public static string CREATE_ANALYZER_RESULTS_BACKUP_TABLE = @"
+            CREATE TABLE IF NOT EXISTS analyzer_results_backup (
+                result_id INTEGER PRIMARY KEY,
+                result TEXT
+            );
+        ";
+
+        public static string INSERT_ANALYZER_RESULT_BACKUP = @"
+            INSERT OR REPLACE INTO analyzer_results_backup (result_id, result) VALUES (@resultId, @result)
+        ";
+
+        public static string GET_ANALYZER_RESULT_BACKUPS = @"
+            SELECT result FROM analyzer_results_backup ORDER BY result_id
+        ";
+
+        public static string DELETE_ANALYZER_RESULT_BACKUP = @"
+            DELETE FROM analyzer_results_backup WHERE result_id = @resultId
+        ";
     }
 }

@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Aggregator.Agent.Context;
+using Aggregator.Agent.Metrics;
 using log4net;
 using Microsoft.Data.Sqlite;
+using Newtonsoft.Json;
 
 namespace Aggregator.Agent.Services
 {
@@ -32,6 +35,7 @@ namespace Aggregator.Agent.Services
                 SQLitePCL.Batteries_V2.Init();
                 connectionString = new SqliteConnectionStringBuilder { DataSource = Path.Combine(AgentContext.HomeDirectory, "agent.db") }.ToString();
                 Execute(SqlQueries.CREATE_WINDOWSFILELOG_METRICS_TABLE, null);
+                Execute(SqlQueries.CREATE_ANALYZER_RESULTS_BACKUP_TABLE, null);
                 Log.InfoFormat("Local storage ready: {0}", connectionString);
             }
             catch (Exception ex)
@@ -66,6 +70,44 @@ namespace Aggregator.Agent.Services
                 command.Parameters.AddWithValue("@scheduleId", scheduleId);
                 command.Parameters.AddWithValue("@logtime", since.Ticks);
             }));
+        }
+
+        internal void BackupAnalyzerResult(AnalyzerResult result)
+        {
+            Execute(SqlQueries.INSERT_ANALYZER_RESULT_BACKUP, command =>
+            {
+                command.Parameters.AddWithValue("@resultId", result.Id);
+                command.Parameters.AddWithValue("@result", JsonConvert.SerializeObject(result));
+            });
+        }
+
+        internal void DeleteAnalyzerResultBackup(AnalyzerResult result)
+        {
+            Execute(SqlQueries.DELETE_ANALYZER_RESULT_BACKUP, command => command.Parameters.AddWithValue("@resultId", result.Id));
+        }
+
+        internal List<AnalyzerResult> GetBackedUpAnalyzerResults()
+        {
+            var results = new List<AnalyzerResult>();
+            lock (Lock)
+            {
+                using (var connection = new SqliteConnection(connectionString))
+                {
+                    connection.Open();
+                    using (var command = connection.CreateCommand())
+                    {
+                        command.CommandText = SqlQueries.GET_ANALYZER_RESULT_BACKUPS;
+                        using (var reader = command.ExecuteReader())
+                        {
+                            while (reader.Read())
+                            {
+                                results.Add(JsonConvert.DeserializeObject<AnalyzerResult>(reader.GetString(0)));
+                            }
+                        }
+                    }
+                }
+            }
+            return results;
         }
 
         private object Execute(string sql, Action<SqliteCommand> addParameters)

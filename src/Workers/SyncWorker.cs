@@ -28,6 +28,14 @@ namespace Aggregator.Agent.Workers
             timer = new Timer(AgentContext.Current.SyncInterval);
             timer.Elapsed += OnTimedSyncEvent;
             timer.AutoReset = false;
+            try
+            {
+                pending.Results.AddRange(LocalStorageService.Instance.GetBackedUpAnalyzerResults());
+            }
+            catch (Exception ex)
+            {
+                Log.ErrorFormat("Unable to read backed up results: {0}", ex.Message);
+            }
         }
 
         public void Start()
@@ -105,10 +113,15 @@ namespace Aggregator.Agent.Workers
             var response = ServiceLocator.Instance.GetService<ICloudService>().Sync(context.ServerKey, request);
             if (response == null)
             {
-                request.Results.ForEach(each => each.IsBackedUp = true);
+                pending.Results.Where(each => !each.IsBackedUp).ToList().ForEach(each =>
+                {
+                    each.IsBackedUp = true;
+                    LocalStorageService.Instance.BackupAnalyzerResult(each);
+                });
                 Log.WarnFormat("Sync failed; {0} results kept for the next sync", pending.Results.Count);
                 return;
             }
+            request.Results.Where(each => each.IsBackedUp).ToList().ForEach(LocalStorageService.Instance.DeleteAnalyzerResultBackup);
             pending.Results.RemoveAll(request.Results.Contains);
             pending = new SyncRequest { Results = pending.Results };
             Log.InfoFormat("Synced {0} results, {1} still queued", request.Results.Count, pending.Results.Count);

@@ -30,7 +30,7 @@ namespace Aggregator.Agent.Tests
         }
 
         [Fact]
-        public void ResultsOfAFailedSyncGoWithTheNextGoodOne()
+        public void ResultsOfAFailedSyncAreBackedUpAndGoWithTheNextGoodOneAfterARestart()
         {
             using (var cloud = new CloudListener())
             {
@@ -40,14 +40,18 @@ namespace Aggregator.Agent.Tests
                 AgentContext.Current.AnalyzerResults.Enqueue(result);
 
                 worker.OnTimedSyncEvent(null, null);
+                worker.Stop();
                 Assert.True(result.IsBackedUp);
 
                 cloud.Answers["sync"] = "{}";
-                worker.OnTimedSyncEvent(null, null);
-                worker.Stop();
+                var restarted = NewSyncWorker(cloud);
+                restarted.OnTimedSyncEvent(null, null);
+                restarted.OnTimedSyncEvent(null, null);
+                restarted.Stop();
 
-                Assert.Equal(2, cloud.Requests.Count(r => r.Item1 == "sync"));
-                Assert.Equal(4, (int)LastSync(cloud)["results"][0]["Metrics"][0]["schedule_id"]);
+                var syncs = cloud.Requests.Where(r => r.Item1 == "sync").Select(r => JObject.Parse(r.Item3)).ToList();
+                Assert.Equal(4, (int)syncs[1]["results"][0]["Metrics"][0]["schedule_id"]);
+                Assert.Empty(syncs[2]["results"]);
             }
         }
 

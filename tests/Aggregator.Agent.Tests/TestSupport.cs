@@ -73,6 +73,7 @@ namespace Aggregator.Agent.Tests
                 .GetMethod("InitializeRegistry", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             Load(new JObject());
             ServiceLocator.Instance.AddService<ICloudService>(new AggregatorCloudService());
+            LocalStorageService.Instance.Initialize();
         }
 
         internal static void Load(JObject settings, string serverKey = "test-key")

@@ -5,6 +5,11 @@ namespace Aggregator.Agent.Core.Metrics
 {
     public class Anomaly
     {
+        [JsonConstructor]
+        private Anomaly()
+        {
+        }
+
         public Anomaly(int scheduleId, int alertThresholdId, DateTime timeStamp, bool isAlert)
         {
             ScheduleId = scheduleId;

@@ -5,6 +5,11 @@ namespace Aggregator.Agent.Core.Metrics
 {
     public class CollectedMetric
     {
+        [JsonConstructor]
+        private CollectedMetric()
+        {
+        }
+
         public CollectedMetric(int scheduleId, float? value, DateTime timeStamp)
         {
             ScheduleId = scheduleId;
