@@ -109,10 +109,27 @@ namespace Aggregator.Agent.Tests
         }
 
         [Fact]
-        public void NtpUnreachablePortGivesNoValue()
+        public void NtpGivesTheOffsetToTheServerAndNoValueWhenItIsUnreachable()
         {
-            var plugin = Plugin("ntp", new JObject { ["ntp"] = new JObject { ["ntp_host"] = "127.0.0.1", ["ntp_port"] = "9", ["timeout"] = "1000" } });
-            Assert.Null(plugin.CollectMetric(new PluginResource { PluginName = "ntp", ResourceTextKey = "ntp.diff" }, Schedule(null)));
+            using (var server = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0)))
+            {
+                var port = ((System.Net.IPEndPoint)server.Client.LocalEndPoint).Port.ToString();
+                new Thread(() =>
+                {
+                    var client = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0);
+                    var packet = server.Receive(ref client);
+                    var seconds = (uint)(DateTime.UtcNow.AddSeconds(-120) - new DateTime(1900, 1, 1)).TotalSeconds;
+                    packet[40] = (byte)(seconds >> 24); packet[41] = (byte)(seconds >> 16); packet[42] = (byte)(seconds >> 8); packet[43] = (byte)seconds;
+                    server.Send(packet, packet.Length, client);
+                }) { IsBackground = true }.Start();
+                var resource = new PluginResource { PluginName = "ntp", ResourceTextKey = "ntp.diff" };
+
+                var plugin = Plugin("ntp", new JObject { ["ntp"] = new JObject { ["ntp_host"] = "127.0.0.1", ["ntp_port"] = port, ["timeout"] = "1000" } });
+                Assert.InRange(plugin.CollectMetric(resource, Schedule(null)).Value, 119, 121);
+
+                Plugin("ntp", new JObject { ["ntp"] = new JObject { ["ntp_host"] = "127.0.0.1", ["ntp_port"] = "9", ["timeout"] = "1000" } });
+                Assert.Null(plugin.CollectMetric(resource, Schedule(null)));
+            }
         }
 
         [Fact]
