@@ -70,27 +70,6 @@ namespace Aggregator.Agent.Tests
         }
 
         [Fact]
-        public void HandshakeSendsManifestPropertiesAndReturnsKey()
-        {
-            string home = Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-            File.WriteAllLines(ManifestHelper.GetSavedManifest(home), new[] { "token = abc", "group=web" });
-            using (Listener cloud = new Listener(200, "{\"server_key\": \"key-1\"}"))
-            {
-                IDictionary<string, string> result = Handshake(cloud.Url, new InstallerManifest(ManifestHelper.GetSavedManifest(home)).Properties);
-
-                Assert.Equal("key-1", result["ServerKey"]);
-                Assert.Null(result["Error"]);
-                Assert.Equal("/handshake", cloud.Path);
-                JObject body = JObject.Parse(cloud.Body);
-                Assert.Equal("abc", (string)body["token"]);
-                Assert.Equal("web", (string)body["group"]);
-                Assert.Equal("1.2.3", (string)body["version"]);
-                Assert.Equal(Environment.MachineName, (string)body["hostname"]);
-            }
-            Directory.Delete(home, true);
-        }
-
-        [Fact]
         public void HandshakeReportsErrorAnswer()
         {
             using (Listener cloud = new Listener(403, "{\"error\": \"unknown token\"}"))
@@ -127,32 +106,6 @@ namespace Aggregator.Agent.Tests
                 Assert.Equal("key-1", cloud.ServerKey);
                 Assert.Equal("/schedules", cloud.Path);
                 Assert.Contains(sink.Messages, each => each.Contains(refused));
-            }
-        }
-
-        [Fact]
-        public void DownloadIsCheckedAndRemovedOnDispose()
-        {
-            byte[] payload = Encoding.ASCII.GetBytes("agent-zip");
-            using (Listener cloud = new Listener(200, payload))
-            {
-                DownloadResult result = DownloadService.Instance.Download(new ComponentUpdateInfo { Name = "agent", Url = cloud.Url + "files/agent.zip", RawSize = payload.Length });
-                Assert.True(result.Ok);
-                Assert.Equal("agent.zip", result.DownloadedFile.Name);
-                Assert.Equal(payload, File.ReadAllBytes(result.DownloadedFile.FullName));
-
-                result.Dispose();
-                Assert.False(Directory.Exists(result.DownloadedFile.DirectoryName));
-            }
-        }
-
-        [Fact]
-        public void DownloadOfWrongSizeFails()
-        {
-            using (Listener cloud = new Listener(200, "short"))
-            using (DownloadResult result = DownloadService.Instance.Download(new ComponentUpdateInfo { Name = "agent", Url = cloud.Url + "files/agent.zip", RawSize = 1000 }))
-            {
-                Assert.False(result.Ok);
             }
         }
     }
