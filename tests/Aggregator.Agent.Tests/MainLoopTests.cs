@@ -81,5 +81,30 @@ namespace Aggregator.Agent.Tests
             Assert.Equal(2, result.Metrics.Single().ScheduleId);
             File.Delete(path);
         }
+
+        [Fact]
+        public void CloudSchedulesAreSplitPerThresholdAndTheirOptionsNormalised()
+        {
+            Agent.Load(new JObject());
+            AgentContext.Current.PluginResources = new List<PluginResource> { new PluginResource { PluginName = "perfmon", ResourceTextKey = "paging_file" } };
+            Func<int, string, string, JToken, JObject> schedule = (id, plugin, resource, option) =>
+                new JObject { ["id"] = id, ["plugin_textkey"] = plugin, ["resource_textkey"] = resource, ["frequency"] = 60, ["option"] = option };
+            var cpu = schedule(1, "perfmon", "cpu", "\"_Total\"");
+            cpu["thresholds"] = JArray.Parse("[{\"id\": 11, \"delay\": 60, \"operator\": \"gt\", \"value\": 90}, {\"id\": 12, \"delay\": 0, \"operator\": \"lt\", \"value\": 1}]");
+
+            var schedules = new Services.PluginResourceHelper(log4net.LogManager.GetLogger(typeof(MainLoopTests))).ParsePluginResourceSchedulesFromJson(new JArray(
+                cpu,
+                schedule(2, "tcp", "tcp_status", "null"),
+                schedule(3, "windows_file_log", "lines", new JObject { ["log_source"] = "/tmp/a.log" }),
+                schedule(4, "perfmon", "paging_file", @"\\C:\pagefile.sys")));
+
+            Assert.Equal(new[] { 11, 12 }, schedules.Where(s => s.Id == 1).Select(s => s.AlertThresholdId.Value));
+            Assert.All(schedules.Where(s => s.Id == 1), s => Assert.Equal("_Total", s.Option));
+            Assert.Equal("perfmon.cpu", schedules[0].PluginResourceTextKey);
+            Assert.Null(schedules[2].Option);
+            Assert.False(schedules[2].IsAlertable);
+            Assert.Equal("{\"log_source\":\"/tmp/a.log\"}", schedules[3].Option);
+            Assert.Equal(@"\C:\pagefile.sys", schedules[4].Option);
+        }
     }
 }

@@ -70,17 +70,18 @@ namespace Aggregator.Agent.Tests
         }
 
         [Fact]
-        public void CommandsOfASyncAnswerRunAndTheirAnswersGoBack()
+        public void ASyncAnswersSchedulesReplaceTheOldAndItsCommandsRunWithAnswersGoingBack()
         {
             using (var cloud = new CloudListener())
             {
                 var worker = NewSyncWorker(cloud);
-                cloud.Answers["sync"] = "{\"commands\": {\"log_level\": \"debug\", \"log_request\": \"10\", \"pause\": \"soon\", \"no_such_command\": \"1\"}}";
+                cloud.Answers["sync"] = "{\"schedules\": [{\"id\": 8, \"plugin_textkey\": \"tcp\", \"resource_textkey\": \"tcp_status\", \"frequency\": 60, \"option\": \"127.0.0.1:1\"}], \"commands\": {\"log_level\": \"debug\", \"log_request\": \"10\", \"pause\": \"soon\", \"no_such_command\": \"1\"}}";
                 worker.OnTimedSyncEvent(null, null);
                 cloud.Answers["sync"] = "{}";
                 worker.OnTimedSyncEvent(null, null);
                 worker.Stop();
 
+                Assert.Equal(8, AgentContext.Current.PluginResourceSchedules.Single().Id);
                 Assert.Equal(Level.Debug, ((Hierarchy)LogManager.GetRepository()).Root.Level);
                 Assert.Contains("Running command log_request '10'", JArray.Parse((string)LastSync(cloud)["command_results"]["log_request"]).Values<string>());
                 Assert.True(AgentContext.Current.PauseSyncTill < DateTime.UtcNow);
