@@ -1,50 +1,18 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
-using System.Threading.Tasks;
-using Aggregator.Agent.Core.ComponentModel;
 using Aggregator.Agent.Core.Installer;
 using Aggregator.Agent.Core.Services;
 using Aggregator.Agent.Logging;
-using Aggregator.Agent.Services;
 using log4net;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Aggregator.Agent.Tests
 {
     public class CloudClientTests
     {
-        private sealed class Listener : IDisposable
-        {
-            private readonly HttpListener listener = new HttpListener();
-            public readonly string Url = string.Format("http://127.0.0.1:{0}/", FreePort());
-            public string Path, Body, ServerKey;
-
-            public Listener(int status, byte[] answer)
-            {
-                listener.Prefixes.Add(Url);
-                listener.Start();
-                Task.Run(() =>
-                {
-                    HttpListenerContext context = listener.GetContext();
-                    Path = context.Request.Url.AbsolutePath;
-                    ServerKey = context.Request.Headers["X-Server-Key"];
-                    using (StreamReader reader = new StreamReader(context.Request.InputStream)) { Body = reader.ReadToEnd(); }
-                    context.Response.StatusCode = status;
-                    context.Response.OutputStream.Write(answer, 0, answer.Length);
-                    context.Response.Close();
-                });
-            }
-
-            public Listener(int status, string json) : this(status, Encoding.UTF8.GetBytes(json)) { }
-
-            public void Dispose() { listener.Close(); }
-        }
-
         private sealed class Sink : IErrorMessageSink
         {
             public readonly List<string> Messages = new List<string>();
@@ -72,8 +40,9 @@ namespace Aggregator.Agent.Tests
         [Fact]
         public void HandshakeReportsErrorAnswer()
         {
-            using (Listener cloud = new Listener(403, "{\"error\": \"unknown token\"}"))
+            using (var cloud = new CloudListener { Status = 403 })
             {
+                cloud.Answers["handshake"] = "{\"error\": \"unknown token\"}";
                 IDictionary<string, string> result = Handshake(cloud.Url, new InstallerManifest("missing.manifest").Properties);
 
                 Assert.Null(result["ServerKey"]);
@@ -94,8 +63,9 @@ namespace Aggregator.Agent.Tests
         public void GetSendsServerKeyAndFallsOverToNextUrl()
         {
             string refused = string.Format("http://127.0.0.1:{0}/", FreePort());
-            using (Listener cloud = new Listener(200, "{\"schedules\": []}"))
+            using (var cloud = new CloudListener())
             {
+                cloud.Answers["schedules"] = "{\"schedules\": []}";
                 Sink sink = new Sink();
                 BasicAggregatorService service = new BasicAggregatorService(new BasicAggregatorConfig { AggregatorUrls = new List<string> { refused, cloud.Url } });
 
@@ -103,8 +73,7 @@ namespace Aggregator.Agent.Tests
 
                 Assert.True(response.Ok);
                 Assert.Equal("{\"schedules\": []}", response.Content);
-                Assert.Equal("key-1", cloud.ServerKey);
-                Assert.Equal("/schedules", cloud.Path);
+                Assert.Equal(Tuple.Create("schedules", "key-1", ""), cloud.Requests.Single());
                 Assert.Contains(sink.Messages, each => each.Contains(refused));
             }
         }

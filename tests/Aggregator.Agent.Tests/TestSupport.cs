@@ -23,6 +23,7 @@ namespace Aggregator.Agent.Tests
         private readonly HttpListener listener = new HttpListener();
 
         public string Url { get; }
+        public int Status { get; set; } = 200;
         public Dictionary<string, string> Answers { get; } = new Dictionary<string, string>();
         public List<Tuple<string, string, string>> Requests { get; } = new List<Tuple<string, string, string>>();
 
@@ -48,7 +49,7 @@ namespace Aggregator.Agent.Tests
                 var body = new StreamReader(context.Request.InputStream).ReadToEnd();
                 lock (Requests) { Requests.Add(Tuple.Create(path, context.Request.Headers["X-Server-Key"], body)); }
                 string answer;
-                context.Response.StatusCode = Answers.TryGetValue(path, out answer) ? 200 : 404;
+                context.Response.StatusCode = Answers.TryGetValue(path, out answer) ? Status : 404;
                 var bytes = Encoding.UTF8.GetBytes(answer ?? "{}");
                 context.Response.ContentType = "application/json";
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
