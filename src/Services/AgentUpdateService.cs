@@ -76,11 +76,7 @@ namespace Aggregator.Agent.Services
             if (!updates.Any()) { return AgentUpdateStatus.NoUpdate; }
             ComponentUpdateInfo serviceUpdate = GetLatestComponent(updates, "update_service");
             UpdateServiceHelper updateHelper = new UpdateServiceHelper();
-            if (null != serviceUpdate)
-            {
-                AgentUpdateStatus serviceStatus = OnServiceUpdate(serviceUpdate, updateHelper);
-                if (AgentUpdateStatus.Success != serviceStatus) { return serviceStatus; }
-            }
+            if ((null != serviceUpdate) && (AgentUpdateStatus.Success != OnServiceUpdate(serviceUpdate, updateHelper))) { return AgentUpdateStatus.InstallFailed; }
             ComponentUpdateInfo agentUpdate = GetLatestComponent(updates, "agent");
             if (null == agentUpdate) { return AgentUpdateStatus.NoUpdate; }
             if (! updateHelper.CheckStatus())

@@ -57,10 +57,10 @@ namespace WUApiLib
             get;
         }
 
-        [DispId(0x60030001)]
+        [DispId(0x60040001)]
         bool BrowseOnly
         {
-            [MethodImpl(MethodImplOptions.InternalCall), DispId(0x60030001)]
+            [MethodImpl(MethodImplOptions.InternalCall), DispId(0x60040001)]
             get;
         }
     }

@@ -7,9 +7,6 @@ files. It holds no agent logic.
     python3 aggregator_cloud.py --responses example.json --requests /tmp/cloud-requests [--port 8750] [--files DIR]
 """
 import argparse
-import base64
-import email.parser
-import email.policy
 import json
 import os
 import re
@@ -94,37 +91,14 @@ class Handler(BaseHTTPRequestHandler):
 
     def record(self, seq, endpoint, body):
         prefix = os.path.join(self.server.requests, "%04d-%s-%s" % (seq, self.command, re.sub(r"\W+", "_", endpoint)))
-        content_type = self.headers.get("Content-Type") or ""
         entry = {"seq": seq, "method": self.command, "path": self.path, "headers": dict(self.headers.items())}
-        if content_type.startswith("multipart/"):
-            entry["body"] = self.save_parts(prefix, content_type, body)
-        elif body:
+        if body:
             try:
                 entry["body"] = json.loads(body)
             except ValueError:
-                try:
-                    entry["body"] = body.decode("utf-8")
-                except UnicodeDecodeError:
-                    entry["body_base64"] = base64.b64encode(body).decode()
+                entry["body"] = body.decode("utf-8", "replace")
         with open(prefix + ".json", "w") as f:
             json.dump(entry, f, indent=2)
-
-    def save_parts(self, prefix, content_type, body):
-        message = email.parser.BytesParser(policy=email.policy.HTTP).parsebytes(
-            b"Content-Type: " + content_type.encode() + b"\r\n\r\n" + body)
-        parts = []
-        for part in message.iter_parts():
-            data = part.get_payload(decode=True) or b""
-            entry = {"field": part.get_param("name", header="content-disposition")}
-            if part.get_filename():
-                entry["filename"] = part.get_filename()
-                entry["saved_as"] = "%s-%s" % (prefix, os.path.basename(part.get_filename()))
-                with open(entry["saved_as"], "wb") as f:
-                    f.write(data)
-            else:
-                entry["value"] = data.decode("utf-8", "replace")
-            parts.append(entry)
-        return parts
 
     def log_message(self, format, *args):
         pass

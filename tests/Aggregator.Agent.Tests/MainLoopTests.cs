@@ -59,7 +59,7 @@ namespace Aggregator.Agent.Tests
         [Fact]
         public void MetricsWorkerCollectsDueSchedulesAndGoesOnAfterAFailingOne()
         {
-            Agent.Load(new JObject { ["MetricsInterval"] = 100 });
+            Agent.Load(new JObject { ["MetricsInterval"] = 1000 });
             var path = Path.GetTempFileName();
             AgentContext.Current.PluginResources = new List<PluginResource>
             {

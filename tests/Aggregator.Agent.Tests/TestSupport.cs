@@ -12,6 +12,8 @@ using Newtonsoft.Json.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// Whichever assembly asks log4net first configures it: this one reads the program's log4net.config too.
+[assembly: log4net.Config.XmlConfigurator(ConfigFile = "log4net.config")]
 
 namespace Aggregator.Agent.Tests
 {
