@@ -156,7 +156,7 @@ namespace Aggregator.Agent.Tests
         public void EventLogCountsMatchingEntriesInTheFilterWindow()
         {
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Path.GetTempPath(), "lpt-eventlog"));
-            var source = "LptSource" + Ids.Next(1000, 9999);
+            var source = "LptSource" + Guid.NewGuid().ToString("N");
             EventLog.CreateEventSource(source, "Application");
             foreach (var id in new[] { 1001, 1001, -1001, 2002 })
                 EventLog.WriteEntry(source, "disk", id < 0 ? EventLogEntryType.Warning : EventLogEntryType.Error, Math.Abs(id));
