@@ -65,6 +65,7 @@ namespace Aggregator.Agent
             {
                 handshakeWorker = new HandshakeWorker(30000);
                 handshakeWorker.HandshakeComplete += OnHandshakeComplete;
+                workers.Add(handshakeWorker);
                 handshakeWorker.Start();
             }
             else
@@ -133,14 +134,15 @@ namespace Aggregator.Agent
         public static DateTime GetLastSystemShutdown()
         {
             const string registryKey = @"System\CurrentControlSet\Control\Windows";
-            var registrykey = Registry.LocalMachine.OpenSubKey(registryKey);
+            using (var registrykey = Registry.LocalMachine.OpenSubKey(registryKey))
+            {
+                var data = (byte[])registrykey.GetValue("ShutdownTime");
 
-            var data = (byte[])registrykey.GetValue("ShutdownTime");
+                long ticks64 = BitConverter.ToInt64(data, 0);
+                var dt = DateTime.FromFileTime(ticks64);
 
-            long ticks64 = BitConverter.ToInt64(data, 0);
-            var dt = DateTime.FromFileTime(ticks64);
-
-            return dt;
+                return dt;
+            }
         }
 
         private void InitializeHosts()

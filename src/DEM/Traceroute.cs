@@ -28,7 +28,7 @@ namespace Aggregator.Agent.DEM
                 target = Filter(Dns.GetHostEntry(schedule.Fqdn).AddressList, family);
             }
             json["host"] = target.ToString();
-            json["source"] = Filter(Dns.GetHostAddresses(string.Empty), family).ToString();
+            json["source"] = Filter(Dns.GetHostAddresses(string.Empty), family)?.ToString();
             json["start_time"] = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
             List<Dictionary<string, object>> hops = new List<Dictionary<string, object>>();
             int maxTtl = DemOptions.Instance.TracerouteMaxTTL;
@@ -122,7 +122,7 @@ namespace Aggregator.Agent.DEM
             }
             hop.Host = host;
             hop.Loss = (loss / samples) * 100;
-            hop.Average = results.Average();
+            hop.Average = loss < samples ? results.Sum() / (samples - loss) : 0;
             return targetMissed;
         }
     }

@@ -199,8 +199,7 @@ namespace Aggregator.Agent.Services
         {
             try
             {
-                RestHelper.Post<JObject>("countermeasure", new AggregatorAuthenticator(serverKey), r => r.AddBody(cmResult));
-                return true;
+                return RestHelper.Post<JObject>("countermeasure", new AggregatorAuthenticator(serverKey), r => r.AddBody(cmResult)) != null;
             }
             catch (Exception ex)
             {

@@ -298,7 +298,7 @@ namespace Aggregator.Agent.Util {
                 } finally {
                     if (pointer != IntPtr.Zero)
                     {
-                        WindowsDNS.DnsRecordListFree(pointer, WindowsDNS.DNS_FREE_TYPE.DnsFreeFlat);
+                        WindowsDNS.DnsRecordListFree(pointer, WindowsDNS.DNS_FREE_TYPE.DnsFreeRecordList);
                     }
                     data.Clear();
                 }
@@ -365,7 +365,7 @@ namespace Aggregator.Agent.Util {
             {
                 if (pointer != IntPtr.Zero)
                 {
-                    WindowsDNS.DnsRecordListFree(pointer, WindowsDNS.DNS_FREE_TYPE.DnsFreeFlat);
+                    WindowsDNS.DnsRecordListFree(pointer, WindowsDNS.DNS_FREE_TYPE.DnsFreeRecordList);
                 }
             }
         }
@@ -400,10 +400,10 @@ namespace Aggregator.Agent.Util {
         {
             IPAddress address = new IPAddress(new byte[4]
             {
-                (byte) ((ipAddress & 0xFF000000) >> 24),
-                (byte) ((ipAddress & 0xFF0000) >> 16),
+                (byte) (ipAddress & 0xFF),
                 (byte) ((ipAddress & 0xFF00) >> 8),
-                (byte) (ipAddress & 0xFF)
+                (byte) ((ipAddress & 0xFF0000) >> 16),
+                (byte) ((ipAddress & 0xFF000000) >> 24)
             });
             return address;
         }

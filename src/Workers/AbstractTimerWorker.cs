@@ -7,7 +7,9 @@ namespace Aggregator.Agent.Workers
     {
         protected Log Log;
 
+        private readonly object Lock = new object();
         private Timer _timer;
+        private bool stopped;
         protected int TimerInterval { get; set; }
         protected string Name { get; set; }
         protected System.Timers.Timer Timer { get { return _timer; } }
@@ -25,13 +27,18 @@ namespace Aggregator.Agent.Workers
         public void Start()
         {
             Log.InfoFormat("Start {0} Worker", Name);
+            stopped = false;
             _timer.Start();
         }
 
         public void Stop()
         {
             Log.InfoFormat("Stop {0} Worker", Name);
-            _timer.Stop();
+            lock (Lock)
+            {
+                stopped = true;
+                _timer.Stop();
+            }
             OnStop();
         }
 
@@ -47,7 +54,13 @@ namespace Aggregator.Agent.Workers
         private void OnTimerEvent(object source, ElapsedEventArgs e)
         {
             OnExecute();
-            _timer.Start();
+            lock (Lock)
+            {
+                if (!stopped)
+                {
+                    _timer.Start();
+                }
+            }
         }
     }
 

@@ -12,7 +12,9 @@ namespace Aggregator.Agent.Workers
     public class CounterMeasuresRefreshPluginsWorker : IWorker
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(CounterMeasuresRefreshPluginsWorker));
+        private readonly object Lock = new object();
         private Timer _timer;
+        private bool stopped;
 
         private IPluginFactory PluginFactory { get; set; }
 
@@ -37,6 +39,7 @@ namespace Aggregator.Agent.Workers
             if (AgentContext.Current.EnableCounterMeasures && AgentContext.Current.CounterMeasuresRefreshPluginInterval > 0)
             {
                 Log.Debug("Starting CounterMeasuresRefreshPlugins Worker");
+                stopped = false;
                 _timer.Start();
             }
         }
@@ -44,9 +47,13 @@ namespace Aggregator.Agent.Workers
         public void Stop()
         {
             Log.Debug("Stopping CounterMeasuresRefreshPlugins Worker");
-            if (_timer != null)
+            lock (Lock)
             {
-                _timer.Stop();
+                stopped = true;
+                if (_timer != null)
+                {
+                    _timer.Stop();
+                }
             }
         }
 
@@ -69,7 +76,10 @@ namespace Aggregator.Agent.Workers
                     Log.Info(string.Format("Downloading counter measures plugins from {0}...\n", url));
                     var fileName = Path.GetFileName(url);
                     var localFile = Path.Combine(psPluginsDir, fileName);
-                    new WebClient().DownloadFile(url, localFile);
+                    using (var client = new WebClient())
+                    {
+                        client.DownloadFile(url, localFile);
+                    }
 
                     Log.Info(string.Format("Extracting {0} to {1}...\n", fileName, psPluginsDir));  
                     ExtractToDirectory(localFile, psPluginsDir, true);
@@ -84,7 +94,13 @@ namespace Aggregator.Agent.Workers
                 Log.Error(ex);
                 Log.InfoFormat("Counter Measures Refresh Plugins failed with message: {0}", ex.Message);                
             }
-            Start();
+            lock (Lock)
+            {
+                if (!stopped)
+                {
+                    Start();
+                }
+            }
         }
 
         private void ExtractToDirectory(string zip, string destination, bool overwrite)
@@ -97,6 +113,10 @@ namespace Aggregator.Agent.Workers
                     Console.WriteLine(entry.Name);
                     var directoryName = Path.GetDirectoryName(entry.Name);
                     var fileName = Path.GetFileName(entry.Name);
+                    if (!Path.GetFullPath(Path.Combine(destination, entry.Name)).StartsWith(Path.GetFullPath(destination) + Path.DirectorySeparatorChar))
+                    {
+                        continue;
+                    }
 
                     // create directory
                     if (directoryName.Length > 0)

@@ -16,6 +16,7 @@ namespace Aggregator.Agent.Workers
 
         private const double timerInterval = 60 * 1000;
 
+        private readonly object Lock = new object();
         private System.Timers.Timer _timer;
         private CDT? lastCollectionTime;
 
@@ -35,10 +36,14 @@ namespace Aggregator.Agent.Workers
         public void Stop()
         {
             Log.Info("Stopping");
-            if (_timer != null)
+            lock (Lock)
             {
-                _timer.Stop();
-                _timer.Dispose();
+                if (_timer != null)
+                {
+                    _timer.Stop();
+                    _timer.Dispose();
+                    _timer = null;
+                }
             }
         }
 
@@ -48,7 +53,7 @@ namespace Aggregator.Agent.Workers
                 lastCollectionTime, timerInterval);
 
             var deadSchedules = MonitorScheduleManager.Instance.Schedules
-                .Where(sched => !sched.NextCheckTime.HasValue || sched.NextCheckTime.Value <= startCollection);
+                .Where(sched => !sched.NextCheckTime.HasValue || sched.NextCheckTime.Value <= startCollection).ToList();
 
             int issued = 0;
             try
@@ -72,8 +77,14 @@ namespace Aggregator.Agent.Workers
                 var elapsed = DateTime.UtcNow.Subtract(startCollection);
                 Log.InfoFormat("{0} DEM checks completed {1}", issued, elapsed.FormatElapsed());
 
-                _timer.Interval = Math.Max(10 * 1000, timerInterval - elapsed.TotalMilliseconds);
-                _timer.Start();
+                lock (Lock)
+                {
+                    if (_timer != null)
+                    {
+                        _timer.Interval = Math.Max(10 * 1000, timerInterval - elapsed.TotalMilliseconds);
+                        _timer.Start();
+                    }
+                }
                 lastCollectionTime = startCollection;
             }
         }

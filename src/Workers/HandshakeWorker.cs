@@ -21,6 +21,8 @@ namespace Aggregator.Agent.Workers
         private readonly int timerInterval;
         private readonly HandshakeService handshakeService;
         private readonly string backupManifest;
+        private readonly object Lock = new object();
+        private bool stopped;
 
         public event HandshakeCompleteEventHandler HandshakeComplete;
 
@@ -33,13 +35,18 @@ namespace Aggregator.Agent.Workers
         public void Start()
         {
             Log.Debug("Start");
+            stopped = false;
             _timer.Start();
         }
 
         public void Stop()
         {
             Log.Debug("Stop");
-            _timer.Enabled = false;
+            lock (Lock)
+            {
+                stopped = true;
+                _timer.Enabled = false;
+            }
         }
 
         public HandshakeWorker(int interval)
@@ -73,8 +80,14 @@ namespace Aggregator.Agent.Workers
                     Log.ErrorFormat("Handshake returned error status {0}", error);
                 }
 
-                _timer.Interval = Math.Max(10 * 1000, timerInterval - (DateTime.UtcNow - startTime).TotalMilliseconds);
-                _timer.Start();
+                lock (Lock)
+                {
+                    if (!stopped)
+                    {
+                        _timer.Interval = Math.Max(10 * 1000, timerInterval - (DateTime.UtcNow - startTime).TotalMilliseconds);
+                        _timer.Start();
+                    }
+                }
 
                 return;
             }

@@ -12,6 +12,7 @@ namespace Aggregator.Agent.Workers
     {
         private static readonly Log Log = LogManager.GetLogger(typeof(IcmpNetworkWorker));
 
+        private readonly object Lock = new object();
         private CDT? lastCollectionTime;
         private System.Timers.Timer timer;
         private const int TimerInterval = 60 * 1000;
@@ -30,11 +31,14 @@ namespace Aggregator.Agent.Workers
 
         public void Stop()
         {
-            if (timer != null)
+            lock (Lock)
             {
-                timer.Stop();
-                timer.Dispose();
-                timer = null;
+                if (timer != null)
+                {
+                    timer.Stop();
+                    timer.Dispose();
+                    timer = null;
+                }
             }
         }
 
@@ -57,8 +61,14 @@ namespace Aggregator.Agent.Workers
             finally
             {
                 lastCollectionTime = startCollection;
-                timer.Interval = Math.Max(10 * 1000, TimerInterval - DateTime.UtcNow.Subtract(startCollection).TotalMilliseconds);
-                timer.Start();
+                lock (Lock)
+                {
+                    if (timer != null)
+                    {
+                        timer.Interval = Math.Max(10 * 1000, TimerInterval - DateTime.UtcNow.Subtract(startCollection).TotalMilliseconds);
+                        timer.Start();
+                    }
+                }
             }
         }
     }

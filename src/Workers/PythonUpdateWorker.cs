@@ -15,6 +15,7 @@ namespace Aggregator.Agent.Workers
         private const double FirstInterval = 5 * 1000;
         private const double TimerInterval = 60 * 60 * 1000;
 
+        private readonly object Lock = new object();
         private Timer timer;
 
         public void Initialize()
@@ -30,11 +31,14 @@ namespace Aggregator.Agent.Workers
 
         public void Stop()
         {
-            if (timer != null)
+            lock (Lock)
             {
-                timer.Stop();
-                timer.Dispose();
-                timer = null;
+                if (timer != null)
+                {
+                    timer.Stop();
+                    timer.Dispose();
+                    timer = null;
+                }
             }
         }
 
@@ -50,10 +54,13 @@ namespace Aggregator.Agent.Workers
             }
             finally
             {
-                if (timer != null)
+                lock (Lock)
                 {
-                    timer.Interval = TimerInterval;
-                    timer.Start();
+                    if (timer != null)
+                    {
+                        timer.Interval = TimerInterval;
+                        timer.Start();
+                    }
                 }
             }
         }

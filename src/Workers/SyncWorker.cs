@@ -21,6 +21,7 @@ namespace Aggregator.Agent.Workers
 
         private readonly object Lock = new object();
         private Timer timer;
+        private bool stopped;
         private SyncRequest pending = new SyncRequest();
 
         public void Initialize()
@@ -41,19 +42,28 @@ namespace Aggregator.Agent.Workers
         public void Start()
         {
             Log.Info("Start Sync Worker");
+            stopped = false;
             timer.Start();
         }
 
         public void Stop()
         {
             Log.Info("Stop Sync Worker");
-            timer.Stop();
+            lock (Lock)
+            {
+                stopped = true;
+                timer.Stop();
+            }
         }
 
         public void OnTimedSyncEvent(object source, ElapsedEventArgs e)
         {
             lock (Lock)
             {
+                if (stopped)
+                {
+                    return;
+                }
                 try
                 {
                     if (DateTime.UtcNow < AgentContext.Current.PauseSyncTill)

@@ -113,6 +113,7 @@ namespace Aggregator.Agent.Workers
             foreach (Process process in GetProcessSnapshot())
             {
                 Get(process, lastSampleTime);
+                process.Dispose();
             }
 
             ServiceInfo.Update();
@@ -140,6 +141,7 @@ namespace Aggregator.Agent.Workers
                 sample.Sample(process, sampleTime, memorySnapshot);
             }
             sampleTable.Keys.Except(processSnapshot.Select(each => each.Id)).ToList().ForEach(id => sampleTable.Remove(id));
+            processSnapshot.ForEach(each => each.Dispose());
 
             var result = new TopAverageResult(sampleTime);
             result.Analyze(sampleTable, serviceSnapshot);

@@ -92,6 +92,9 @@ namespace Aggregator.Agent.Tests
                 Assert.Equal("no_such_plugin", (string)result["textkey"]);
                 Assert.False((bool)result["success"]);
                 Assert.Contains("no_such_plugin.ps1", (string)result["error"]);
+
+                cloud.Status = 500;
+                Assert.False(ServiceLocator.Instance.GetService<ICloudService>().Countermeasures("test-key", new Dictionary<string, object> { { "id", 7 } }));
             }
         }
 
