@@ -93,7 +93,7 @@ namespace Aggregator.Agent.InformationProviders
 				List<string> subInstanceNames = new List<string>();
 				try
 				{
-					category = String.Format("SQLServer:{0}", mappedCategory);
+					category = instanceName == "MSSQLSERVER" ? String.Format("SQLServer:{0}", mappedCategory) : String.Format(@"MSSQL${0}:{1}", instanceName, mappedCategory);
 					subInstanceNames = PerformanceCounterCategory
 						.GetCategories()
 						.FirstOrDefault(c => c.CategoryName == category).GetInstanceNames().ToList();
@@ -103,7 +103,7 @@ namespace Aggregator.Agent.InformationProviders
 					category = String.Format(@"MSSQL${0}:{1}", instanceName,  mappedCategory);
 					subInstanceNames = PerformanceCounterCategory
 							.GetCategories()
-							.FirstOrDefault(c => c.CategoryName == category).GetInstanceNames().ToList();
+							.FirstOrDefault(c => c.CategoryName == category)?.GetInstanceNames().ToList() ?? new List<string>();
 				}
 
 				foreach (string subInstanceName in subInstanceNames)

@@ -55,7 +55,7 @@ namespace Aggregator.Agent.Plugins
                     .Replace("MM", "MM")
                     .Replace("DD", "dd")
 
-                    .Replace("hh", "H")
+                    .Replace("hh", "HH")
                     .Replace("mm", "mm")
                     .Replace("ss", "ss")
 

@@ -136,7 +136,7 @@ namespace Aggregator.Agent.Plugins
 
             try
             {
-                if (PerformanceCounterCategory.CounterExists(pluginResource.Label, category))
+                if (PerformanceCounterCategory.Exists(category) && PerformanceCounterCategory.CounterExists(pluginResource.Label, category))
                 {
                     return GetCounterValue(category, pluginResource.Label, schedule, option);
                 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.ServiceProcess;
 using Aggregator.Agent.Core;
@@ -132,7 +133,9 @@ namespace Aggregator.Agent.Plugins
                     MetricsLog.WarnFormat("ServicePlugin - unable to locate process for service {0} (pid={1})", serviceQuery.Name, serviceQuery.ProcessId);
                     return null;
                 }
-                var perfCounterOptions = new global::Aggregator.Agent.Plugins.PerfCounterOptions("Process", pluginResource.Label, schedule, PerfCacheFlags.WaitIfNew, process.ProcessName);
+                var instance = new PerformanceCounterCategory("Process").ReadCategory()["ID Process"].Values.Cast<InstanceData>()
+                    .FirstOrDefault(each => each.RawValue == process.Id)?.InstanceName ?? process.ProcessName;
+                var perfCounterOptions = new global::Aggregator.Agent.Plugins.PerfCounterOptions("Process", pluginResource.Label, schedule, PerfCacheFlags.WaitIfNew, instance);
                 return PerfCounterCache.Instance.ReadNextValue(ref perfCounterOptions);
             }
             catch (Exception e)

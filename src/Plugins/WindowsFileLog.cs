@@ -60,7 +60,7 @@ namespace Aggregator.Agent.Plugins
             newSize =  fileInfo.Length;
 
             int lineCount = 0;
-            using (StreamReader sr = new StreamReader(path))
+            using (StreamReader sr = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
                 var basePos = GetBaseStreamPosition(id, newSize);
                 if (basePos != -1)
@@ -96,19 +96,20 @@ namespace Aggregator.Agent.Plugins
         private long GetBaseStreamPosition(int id, long newSize)
         {
             var view = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
-            var mod = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);
-            var microsoftMod = mod.OpenSubKey("SOFTWARE");
-            var sow6432NodeMod = microsoftMod.OpenSubKey(AgentContext.Product.Classify());
-
-            if (sow6432NodeMod != null)
+            using (var mod = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
+            using (var microsoftMod = mod.OpenSubKey("SOFTWARE"))
+            using (var sow6432NodeMod = microsoftMod.OpenSubKey(AgentContext.Product.Classify()))
             {
-                var pos = Convert.ToInt64(sow6432NodeMod.GetValue("Windows_File_Log_Plugin_" + id, -1));
-                var prevSize = Convert.ToInt64(sow6432NodeMod.GetValue("Windows_File_Log_Plugin_" + id + "_Size", -1));
+                if (sow6432NodeMod != null)
+                {
+                    var pos = Convert.ToInt64(sow6432NodeMod.GetValue("Windows_File_Log_Plugin_" + id, -1));
+                    var prevSize = Convert.ToInt64(sow6432NodeMod.GetValue("Windows_File_Log_Plugin_" + id + "_Size", -1));
 
-                if (prevSize > newSize)
-                    return -1;
+                    if (prevSize > newSize)
+                        return -1;
 
-                return pos;
+                    return pos;
+                }
             }
 
             return -1;
@@ -119,14 +120,15 @@ namespace Aggregator.Agent.Plugins
             try
             {
                 var view = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
-                var mod = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);
-                var microsoftMod = mod.OpenSubKey("SOFTWARE");
-                var sow6432NodeMod = microsoftMod.OpenSubKey(AgentContext.Product.Classify(), true);
-
-                if (sow6432NodeMod != null)
+                using (var mod = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
+                using (var microsoftMod = mod.OpenSubKey("SOFTWARE"))
+                using (var sow6432NodeMod = microsoftMod.OpenSubKey(AgentContext.Product.Classify(), true))
                 {
-                    sow6432NodeMod.SetValue("Windows_File_Log_Plugin_" + id, position);
-                    sow6432NodeMod.SetValue("Windows_File_Log_Plugin_" + id + "_Size", size);
+                    if (sow6432NodeMod != null)
+                    {
+                        sow6432NodeMod.SetValue("Windows_File_Log_Plugin_" + id, position);
+                        sow6432NodeMod.SetValue("Windows_File_Log_Plugin_" + id + "_Size", size);
+                    }
                 }
             }
             catch (Exception ex)

@@ -75,10 +75,10 @@ namespace Aggregator.Agent.Tests
             Func<long> received = () => File.ReadLines("/proc/net/dev").Skip(2).Sum(line => Numbers(line)[0]);
             foreach (var lastTime in new[] { DateTime.Now, DateTime.Now.AddMonths(-1) })
             {
-                File.WriteAllText(file, new JObject { ["last_time"] = lastTime, ["last_counter"] = 0, ["total_bytes"] = 1e12 }.ToString());
                 var low = received();
+                File.WriteAllText(file, new JObject { ["last_time"] = lastTime, ["last_counter"] = low, ["total_bytes"] = 1e9 }.ToString());
                 var total = plugin.CollectMetric(Resource("Server", "Bytes Received", "bytes_received_per_month"), Schedule(null)).Value;
-                Assert.InRange(total - (lastTime.Month == DateTime.Now.Month ? 1e12 : 0), low * 0.999, received() * 1.001);
+                Assert.InRange(total - (lastTime.Month == DateTime.Now.Month ? 1e9 : 0), 0, received() - low + 1000);
             }
         }
 

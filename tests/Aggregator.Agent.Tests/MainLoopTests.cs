@@ -60,7 +60,8 @@ namespace Aggregator.Agent.Tests
         public void MetricsWorkerCollectsDueSchedulesAndGoesOnAfterAFailingOne()
         {
             Agent.Load(new JObject { ["MetricsInterval"] = 1000 });
-            var path = Path.GetTempFileName();
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            File.WriteAllText(Path.Combine(folder, DateTime.Now.ToString("HH")), "");
             AgentContext.Current.PluginResources = new List<PluginResource>
             {
                 new PluginResource { PluginName = "files", ResourceTextKey = "file.exists" },
@@ -69,7 +70,7 @@ namespace Aggregator.Agent.Tests
             AgentContext.Current.PluginResourceSchedules = new List<PluginResourceSchedule>
             {
                 new PluginResourceSchedule(1, "tcp.tcp_status") { Frequency = 60 },
-                new PluginResourceSchedule(2, "files.file.exists") { Frequency = 60, Option = path }
+                new PluginResourceSchedule(2, "files.file.exists") { Frequency = 60, Option = folder + "/$hh" }
             };
             var worker = DependencyRegistry.Resolve<MetricsWorker>();
             worker.Initialize();
@@ -79,7 +80,8 @@ namespace Aggregator.Agent.Tests
             worker.Stop();
 
             Assert.Equal(2, result.Metrics.Single().ScheduleId);
-            File.Delete(path);
+            Assert.Equal(1, result.Metrics.Single().Value);
+            Directory.Delete(folder, true);
         }
 
         [Fact]

@@ -39,6 +39,24 @@ namespace Aggregator.Agent.Tests
             Assert.Equal(instance, options.Instance);
         }
 
+        private sealed class SqlServices : IWindowsServicesInformationProvider
+        {
+            public IEnumerable<string> GetServiceNames() => new[] { "MSSQLSERVER", "MSSQL$SQLEXPRESS", "W32Time" };
+            public IEnumerable<KeyValuePair<string, ServiceStartupMode>> GetServiceNamesAndStartupModes() => null;
+            public List<ServiceResourceMetadata> GetServicesMetadata(ServiceNameType type) => null;
+            public ServiceStartupMode GetStartupModeForService(string serviceName) => ServiceStartupMode.Unknown;
+            public List<ServiceInfoQuery> GetServiceNameAndStatus(string name, ServiceNameType type) => null;
+            public List<ServiceInfoQuery> GetRunningServices() => null;
+        }
+
+        [Fact]
+        public void SqlServerSubMetricsOfAMissingCategoryAreNone()
+        {
+            var provider = new SQLServerInformationProvider(new SqlServices());
+            Assert.Equal(new[] { "MSSQLSERVER", "SQLEXPRESS" }, provider.GetInstances().Select(each => each.InstanceName));
+            Assert.Empty(provider.GetSubMetrics("Buffer Manager"));
+        }
+
         [Fact]
         public void PatchesOfferTheSeveritiesAndRefuseOtherOptions()
         {

@@ -129,7 +129,7 @@ namespace Aggregator.Agent.Plugins.Synthetic
                 {
                     //new month, so reset the total bytes and the start time
                     now.last_time = DateTime.Now;
-                    now.total_bytes = bytes;
+                    now.total_bytes -= bw.total_bytes;
                 }
             }
 
