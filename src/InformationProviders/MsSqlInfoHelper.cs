@@ -10,7 +10,7 @@ namespace Aggregator.Agent.InformationProviders
 	/// </summary>
 	public class MsSqlInfoHelper
 	{
-        private static readonly RegistryView[] RegIterationArray = { RegistryView.Registry64, RegistryView.Registry32 };
+        private static readonly RegistryView[] RegistryViews = { RegistryView.Registry64, RegistryView.Registry32 };
 
 
         public List<string> GetInstalledVersions(ILog log)
@@ -18,7 +18,7 @@ namespace Aggregator.Agent.InformationProviders
             List<string> versions = new List<string>();
             try
             {
-                Array.ForEach(RegIterationArray, regView => 
+                Array.ForEach(RegistryViews, regView => 
                 {
                     GetSqlVersions(regView, versions);
                 });
@@ -46,7 +46,7 @@ namespace Aggregator.Agent.InformationProviders
         public string[] ReadSqlInstances(ILog log)
         {
             List<string> instances = new List<string>();
-            Array.ForEach(RegIterationArray, view =>
+            Array.ForEach(RegistryViews, view =>
             {
                 var tempInstances = GetViewInstances(view, log);
                 if (tempInstances != null && tempInstances.Length > 0)

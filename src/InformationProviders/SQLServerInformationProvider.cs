@@ -159,7 +159,6 @@ namespace Aggregator.Agent.InformationProviders
 				queryString = String.Format(@"select Name from Win32_PerfFormattedData_MSSQL{0}_MSSQL{0}Databases", instanceName.ToUpper());
 			}
 
-			List<string> databaseNames;
 			List<string> names = new List<string>();
 
 			try
@@ -169,12 +168,12 @@ namespace Aggregator.Agent.InformationProviders
 				using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(queryString)))
 				using (ManagementObjectCollection collection = searcher.Get())
 				{
-					foreach (ManagementObject psifqObject in collection)
+					foreach (ManagementObject databaseObject in collection)
 					{
-						string psifqName = (string)psifqObject.GetPropertyValue("Name");
-						if (psifqName != null)
+						string databaseName = (string)databaseObject.GetPropertyValue("Name");
+						if (databaseName != null)
 						{
-							names.Add(psifqName);
+							names.Add(databaseName);
 						}
 					}
 				}
@@ -185,9 +184,7 @@ namespace Aggregator.Agent.InformationProviders
 				names.Clear();
 			}
 
-			databaseNames = names;
-
-			return databaseNames;
+			return names;
 		}
 
 		private static ILog Log = LogManager.GetLogger(typeof(SQLServerInformationProvider));

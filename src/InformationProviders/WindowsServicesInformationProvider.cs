@@ -106,12 +106,12 @@ namespace Aggregator.Agent.InformationProviders
 				using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(queryString)))
 				using (ManagementObjectCollection collection = searcher.Get())
 				{
-					foreach (ManagementObject psifqObject in collection)
+					foreach (ManagementObject serviceObject in collection)
 					{
-						string psifqName = (string)psifqObject.GetPropertyValue("Name");
-						if (psifqName != null)
+						string serviceName = (string)serviceObject.GetPropertyValue("Name");
+						if (serviceName != null)
 						{
-							names.Add(psifqName);
+							names.Add(serviceName);
 						}
 					}
 				}
@@ -139,15 +139,15 @@ namespace Aggregator.Agent.InformationProviders
 				using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(queryString)))
 				using (ManagementObjectCollection collection = searcher.Get())
 				{
-					foreach (ManagementObject psifqObject in collection)
+					foreach (ManagementObject serviceObject in collection)
 					{
-						string psifqName = (string)psifqObject.GetPropertyValue("Name");
+						string serviceName = (string)serviceObject.GetPropertyValue("Name");
 
-						if (psifqName != null)
+						if (serviceName != null)
 						{
-							string startMode = (string)psifqObject.GetPropertyValue("StartMode");
-							ServiceStartupMode serviceMode = ConvertStringToServiceStartupMode(startMode, psifqName);
-							namesToModes.Add(new KeyValuePair<string, ServiceStartupMode>(psifqName, serviceMode));
+							string startMode = (string)serviceObject.GetPropertyValue("StartMode");
+							ServiceStartupMode serviceMode = ConvertStringToServiceStartupMode(startMode, serviceName);
+							namesToModes.Add(new KeyValuePair<string, ServiceStartupMode>(serviceName, serviceMode));
 						}
 					}
 				}
@@ -176,11 +176,11 @@ namespace Aggregator.Agent.InformationProviders
 				using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(queryString)))
 				using (ManagementObjectCollection collection = searcher.Get())
 				{
-					foreach (ManagementObject psifqObject in collection)
+					foreach (ManagementObject serviceObject in collection)
 					{
-						string displayName = (string)psifqObject.GetPropertyValue("DisplayName");
-						string name = (string)psifqObject.GetPropertyValue("Name");
-						string startmode = (string)psifqObject.GetPropertyValue("StartMode");
+						string displayName = (string)serviceObject.GetPropertyValue("DisplayName");
+						string name = (string)serviceObject.GetPropertyValue("Name");
+						string startmode = (string)serviceObject.GetPropertyValue("StartMode");
 						string startupType = ConvertStringToServiceStartupMode(startmode, name).GetDescription();
 
 						if (ServiceNameType.Service == type)
@@ -248,16 +248,16 @@ namespace Aggregator.Agent.InformationProviders
 				using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(queryString)))
 				using (ManagementObjectCollection collection = searcher.Get())
 				{
-					foreach (ManagementObject psifqObject in collection)
+					foreach (ManagementObject serviceObject in collection)
 					{
 						ServiceControllerStatus status;
-						if (Enum.TryParse((string)psifqObject.GetPropertyValue("State"), out status))
+						if (Enum.TryParse((string)serviceObject.GetPropertyValue("State"), out status))
 						{
 							var svc = new ServiceInfoQuery
 							{
-								Name = (string)psifqObject.GetPropertyValue("Name"),
-								DisplayName = (string)psifqObject.GetPropertyValue("DisplayName"),
-								ProcessId = Convert.ToInt32(psifqObject.GetPropertyValue("ProcessId")),
+								Name = (string)serviceObject.GetPropertyValue("Name"),
+								DisplayName = (string)serviceObject.GetPropertyValue("DisplayName"),
+								ProcessId = Convert.ToInt32(serviceObject.GetPropertyValue("ProcessId")),
 								Status = status
 							};
 
@@ -285,9 +285,9 @@ namespace Aggregator.Agent.InformationProviders
 				using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(queryString)))
 				using (ManagementObjectCollection collection = searcher.Get())
 				{
-					foreach (ManagementObject psifqObject in collection)
+					foreach (ManagementObject serviceObject in collection)
 					{
-						string startMode = (string)psifqObject.GetPropertyValue("StartMode");
+						string startMode = (string)serviceObject.GetPropertyValue("StartMode");
 						return ConvertStringToServiceStartupMode(startMode, serviceName);
 					}
 				}
