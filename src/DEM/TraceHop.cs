@@ -2,11 +2,11 @@ namespace Aggregator.Agent.DEM
 {
     internal struct TraceHop
     {
-        private int dw;
+        private int number;
         internal int Number
         {
-            get { return dw; }
-            private set { dw = value; }
+            get { return number; }
+            private set { number = value; }
         }
 
         internal string Host;

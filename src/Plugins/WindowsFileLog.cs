@@ -71,13 +71,13 @@ namespace Aggregator.Agent.Plugins
                     sr.BaseStream.Position = basePos;
                 }
 
-                String limit;
-                while ((limit = sr.ReadLine()) != null)
+                String line;
+                while ((line = sr.ReadLine()) != null)
                 {
                     if (string.IsNullOrEmpty(pattern))
                         lineCount++;
                     else
-                        lineCount += Regex.Matches(limit, pattern).Count;
+                        lineCount += Regex.Matches(line, pattern).Count;
                 }
 
                 //save the last position read
@@ -96,14 +96,14 @@ namespace Aggregator.Agent.Plugins
         private long GetBaseStreamPosition(int id, long newSize)
         {
             var view = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
-            using (var mod = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
-            using (var microsoftMod = mod.OpenSubKey("SOFTWARE"))
-            using (var sow6432NodeMod = microsoftMod.OpenSubKey(AgentContext.Product.Classify()))
+            using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
+            using (var softwareKey = baseKey.OpenSubKey("SOFTWARE"))
+            using (var productKey = softwareKey.OpenSubKey(AgentContext.Product.Classify()))
             {
-                if (sow6432NodeMod != null)
+                if (productKey != null)
                 {
-                    var pos = Convert.ToInt64(sow6432NodeMod.GetValue("Windows_File_Log_Plugin_" + id, -1));
-                    var prevSize = Convert.ToInt64(sow6432NodeMod.GetValue("Windows_File_Log_Plugin_" + id + "_Size", -1));
+                    var pos = Convert.ToInt64(productKey.GetValue("Windows_File_Log_Plugin_" + id, -1));
+                    var prevSize = Convert.ToInt64(productKey.GetValue("Windows_File_Log_Plugin_" + id + "_Size", -1));
 
                     if (prevSize > newSize)
                         return -1;
@@ -120,14 +120,14 @@ namespace Aggregator.Agent.Plugins
             try
             {
                 var view = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
-                using (var mod = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
-                using (var microsoftMod = mod.OpenSubKey("SOFTWARE"))
-                using (var sow6432NodeMod = microsoftMod.OpenSubKey(AgentContext.Product.Classify(), true))
+                using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
+                using (var softwareKey = baseKey.OpenSubKey("SOFTWARE"))
+                using (var productKey = softwareKey.OpenSubKey(AgentContext.Product.Classify(), true))
                 {
-                    if (sow6432NodeMod != null)
+                    if (productKey != null)
                     {
-                        sow6432NodeMod.SetValue("Windows_File_Log_Plugin_" + id, position);
-                        sow6432NodeMod.SetValue("Windows_File_Log_Plugin_" + id + "_Size", size);
+                        productKey.SetValue("Windows_File_Log_Plugin_" + id, position);
+                        productKey.SetValue("Windows_File_Log_Plugin_" + id + "_Size", size);
                     }
                 }
             }

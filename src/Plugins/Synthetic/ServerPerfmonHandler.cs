@@ -44,16 +44,16 @@ namespace Aggregator.Agent.Plugins.Synthetic
             //gets the bytes transmitted / sec or the bytes received per sec.
 
             double newSize = 0;
-            var category = NetworkInterfaceConstants.BytesSentPerSec;
+            var counter = NetworkInterfaceConstants.BytesSentPerSec;
             if ("bytes_received_per_sec" == pluginResource.ResourceTextKey)
             {
-                category = NetworkInterfaceConstants.BytesReceivedPerSec;
+                counter = NetworkInterfaceConstants.BytesReceivedPerSec;
             }
             for (var i = 0; i < networkInterfaceInstances.Length; i++)
             {
                 var instanceName = networkInterfaceInstances[i];
 
-                var performanceCounterOptions = new PerfCounterOptions(NetworkInterfaceConstants.Category, category, schedule, PerfCacheFlags.WaitIfNew, instanceName);
+                var performanceCounterOptions = new PerfCounterOptions(NetworkInterfaceConstants.Category, counter, schedule, PerfCacheFlags.WaitIfNew, instanceName);
                 var counterValue = PerfCounterCache.Instance.ReadNextValue(ref performanceCounterOptions);
                 if (counterValue.HasValue)
                 {
@@ -69,17 +69,17 @@ namespace Aggregator.Agent.Plugins.Synthetic
             //gets the total bytes either sent or received.
 
             double newSize = 0;
-            var category = NetworkInterfaceConstants.BytesSentPerSec;
+            var counter = NetworkInterfaceConstants.BytesSentPerSec;
             if ("bytes_received_per_month" == pluginResource.ResourceTextKey)
             {
-                category = NetworkInterfaceConstants.BytesReceivedPerSec;
+                counter = NetworkInterfaceConstants.BytesReceivedPerSec;
             }
 
             for (var i = 0; i < networkInterfaceInstances.Length; i++)
             {
                 var instanceName = networkInterfaceInstances[i];
 
-                var performanceCounterOptions = new PerfCounterOptions(NetworkInterfaceConstants.Category, category, schedule, PerfCacheFlags.None, instanceName);
+                var performanceCounterOptions = new PerfCounterOptions(NetworkInterfaceConstants.Category, counter, schedule, PerfCacheFlags.None, instanceName);
                 var performanceCounter = PerfCounterCache.Instance.Get(ref performanceCounterOptions);
                 newSize += performanceCounter.RawValue;
             }
