@@ -30,21 +30,21 @@ namespace Aggregator.Agent.DEM
         internal int Check(IEnumerable<MonitorSchedule> schedules)
         {
             var results = new List<CheckResult>();
-            var bridgeSchedules = schedules.Where(tr => tr.ServiceTextkey.StartsWith("icmp.ping"));
-            var inprocSchedules = schedules.Except(bridgeSchedules);
+            var inprocSchedules = schedules.Where(tr => tr.ServiceTextkey.StartsWith("icmp.ping"));
+            var bridgeSchedules = schedules.Except(inprocSchedules);
             var bridge = ServiceLocator.Instance.GetService<IPythonBridge>();
 
-            if (inprocSchedules.Any())
+            if (bridgeSchedules.Any())
             {
-                inprocSchedules.ForEach(each => DnsService.RefreshIp(each));
-                var bridgeResult = bridge.Check(inprocSchedules);
+                bridgeSchedules.ForEach(each => DnsService.RefreshIp(each));
+                var bridgeResult = bridge.Check(bridgeSchedules);
                 if (!string.IsNullOrEmpty(bridgeResult))
                 {
-                    ParseBridgeResponse(results, bridgeResult, inprocSchedules);
+                    ParseBridgeResponse(results, bridgeResult, bridgeSchedules);
                 }
             }
 
-            RunInproc(bridgeSchedules, results);
+            RunInproc(inprocSchedules, results);
 
             lock (_checkResultQueue)
             {

@@ -8,8 +8,6 @@ using Log = log4net.ILog;
 
 namespace Aggregator.Agent.Workers
 {
-    using CDT = System.DateTime;
-
     internal sealed class DemCheckWorker : IWorker
     {
         private static readonly Log Log = LogManager.GetLogger(typeof(DemCheckWorker));
@@ -18,7 +16,7 @@ namespace Aggregator.Agent.Workers
 
         private readonly object Lock = new object();
         private System.Timers.Timer _timer;
-        private CDT? lastCollectionTime;
+        private DateTime? lastCollectionTime;
 
         public void Initialize()
         {
@@ -52,7 +50,7 @@ namespace Aggregator.Agent.Workers
             var startCollection = WorkerUtilities.CheckAndWaitEarlyFire(
                 lastCollectionTime, timerInterval);
 
-            var deadSchedules = MonitorScheduleManager.Instance.Schedules
+            var dueSchedules = MonitorScheduleManager.Instance.Schedules
                 .Where(sched => !sched.NextCheckTime.HasValue || sched.NextCheckTime.Value <= startCollection).ToList();
 
             int issued = 0;
@@ -61,7 +59,7 @@ namespace Aggregator.Agent.Workers
                 Log.InfoFormat("Performing DEM checks - start {0}",
                     startCollection.DetailedTime());
 
-                issued = DigitalExperienceService.Instance.Check(deadSchedules);
+                issued = DigitalExperienceService.Instance.Check(dueSchedules);
             }
             catch (Exception ex)
             {
@@ -69,7 +67,7 @@ namespace Aggregator.Agent.Workers
             }
             finally
             {
-                foreach (var sched in deadSchedules)
+                foreach (var sched in dueSchedules)
                 {
                     sched.NextCheckTime = sched.NextCheckTime.HasValue ? sched.NextCheckTime.Value.AddSeconds(sched.Period) : startCollection.AddSeconds(sched.Period);
                 }

@@ -4,7 +4,6 @@ using Aggregator.Agent.Core.Extensions;
 using Aggregator.Agent.Services;
 using log4net;
 using Log = log4net.ILog;
-using CDT = System.DateTime;
 
 namespace Aggregator.Agent.Workers
 {
@@ -13,7 +12,7 @@ namespace Aggregator.Agent.Workers
         private static readonly Log Log = LogManager.GetLogger(typeof(IcmpNetworkWorker));
 
         private readonly object Lock = new object();
-        private CDT? lastCollectionTime;
+        private DateTime? lastCollectionTime;
         private System.Timers.Timer timer;
         private const int TimerInterval = 60 * 1000;
 
