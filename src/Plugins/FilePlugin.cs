@@ -82,7 +82,7 @@ namespace Aggregator.Agent.Plugins
                     }
                     throw new FileNotFoundException(path);
                 case FileExists:
-                    return (float)(DoesFileExist(path) ? 1 : 0);
+                    return DoesFileExist(path) ? 1 : 0;
                 case FileModified:
                     if (File.Exists(path))
                     {
@@ -99,11 +99,11 @@ namespace Aggregator.Agent.Plugins
                     throw new FileNotFoundException(path);
                 case FilesInDirectory:
                     if (Directory.Exists(path))
-                        return (float)(Directory.GetFiles(path, "*", SearchOption.TopDirectoryOnly).Length);
+                        return Directory.GetFiles(path, "*", SearchOption.TopDirectoryOnly).Length;
                     throw new FileNotFoundException(path);
                 case FilesInDirectoryRecursive:
                     if (Directory.Exists(path))
-                        return (float)(Directory.GetFiles(path, "*", SearchOption.AllDirectories).Length);
+                        return Directory.GetFiles(path, "*", SearchOption.AllDirectories).Length;
                     throw new FileNotFoundException(path);
                 case DirectorySizeRecursive:
                     var dirInfo = new DirectoryInfo(path);

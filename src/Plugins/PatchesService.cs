@@ -29,7 +29,7 @@ namespace Aggregator.Agent.Plugins
         internal float? GetLastUpdateDays(DateTime utcFrom)
         {
             if (LastUpdateDate != null)
-                return (float)(utcFrom - LastUpdateDate.Value).Days;
+                return (utcFrom - LastUpdateDate.Value).Days;
 
             return null;
         }
@@ -113,7 +113,7 @@ namespace Aggregator.Agent.Plugins
                         continue;
 
                     results[severity] =
-                        (float)updates.Cast<IUpdate5>()
+                        updates.Cast<IUpdate5>()
                                     .Where(update => (update.MsrcSeverity == severity.ToString()))
                                     .Count();
                 }

@@ -135,7 +135,7 @@ namespace Aggregator.Agent.Plugins
                 }
                 var instance = new PerformanceCounterCategory("Process").ReadCategory()["ID Process"].Values.Cast<InstanceData>()
                     .FirstOrDefault(each => each.RawValue == process.Id)?.InstanceName ?? process.ProcessName;
-                var perfCounterOptions = new global::Aggregator.Agent.Plugins.PerfCounterOptions("Process", pluginResource.Label, schedule, PerfCacheFlags.WaitIfNew, instance);
+                var perfCounterOptions = new PerfCounterOptions("Process", pluginResource.Label, schedule, PerfCacheFlags.WaitIfNew, instance);
                 return PerfCounterCache.Instance.ReadNextValue(ref perfCounterOptions);
             }
             catch (Exception e)

@@ -83,12 +83,12 @@ namespace Aggregator.Agent.Plugins
             switch (pluginResource.ResourceTextKey)
             {
                 case TCPStatus:
-                    return status ? (float?)1: (float?)0 ;
+                    return status ? 1 : 0;
                 case TCPLatency:
-                    return status ? (float?)latency: (float?)-1 ;
+                    return status ? latency : -1;
             }
             
-            return (float?)-1;
+            return -1;
         }
     }
 }

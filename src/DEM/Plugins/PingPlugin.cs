@@ -39,7 +39,7 @@ namespace Aggregator.Agent.DEM.Plugins
 
                     reply.Log(Log, ipAddress);
 
-                    result.Result = (float)(reply.Status == IPStatus.Success ? 1 : 0);
+                    result.Result = reply.Status == IPStatus.Success ? 1 : 0;
                     result.Duration = reply.RoundtripTime/1000.0;
                     result.Metadata = reply.Status == IPStatus.Success ? string.Empty : reply.Status.ToString();
                     var metadata = schedule.GetMetadata();
