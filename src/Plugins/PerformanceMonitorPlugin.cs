@@ -108,7 +108,7 @@ namespace Aggregator.Agent.Plugins
             {
                 DiscoveryLog.DebugFormat("No performance category {0} (mapped = {1}); current culture -> {2}", category, mappedCategory, System.Threading.Thread.CurrentThread.CurrentCulture.Name);
             }
-            if ("APP_POOL_WAS" == category && AgentContext.Current.ReadAppPoolFromPowershell)
+            if (Constants.PERFMON_CATEGORY_APP_POOL == category && AgentContext.Current.ReadAppPoolFromPowershell)
             {
                 List<string> foundInstances = GetInstancesFrom(category, pluginResource.Label);
                 if (foundInstances.Count > 0)
@@ -141,7 +141,7 @@ namespace Aggregator.Agent.Plugins
                     return GetCounterValue(category, pluginResource.Label, schedule, option);
                 }
 
-                if ("APP_POOL_WAS" == category && AgentContext.Current.ReadAppPoolFromPowershell && !PerformanceCounterCategory.Exists(category))
+                if (Constants.PERFMON_CATEGORY_APP_POOL == category && AgentContext.Current.ReadAppPoolFromPowershell && !PerformanceCounterCategory.Exists(category))
                 {
                     return CollectFromPowershell(pluginResource, option);
                 }

@@ -8,7 +8,7 @@ namespace Aggregator.Agent.Core.SystemInfo
     /// </summary>
     internal sealed class MemorySnapshot
     {
-        private const ulong MB = 1024 * 1024;
+        internal const ulong MB = 1024 * 1024;
 
         private readonly MEMORYSTATUSEX status = new MEMORYSTATUSEX();
 

@@ -58,7 +58,7 @@ namespace Aggregator.Agent.Plugins.Synthetic
                 //first read is always 0 - bug in perfmon
                 Thread.Sleep(1000);
                 var processMemoryUsage = processMemoryCounter.NextValue();
-                return (processMemoryUsage / 1048576 / totalSystemMemory) * 100;
+                return (processMemoryUsage / MemorySnapshot.MB / totalSystemMemory) * 100;
             }
         }
     }
