@@ -54,7 +54,7 @@ namespace Aggregator.Agent.Context
         public DateTime SyncSingleAnalyzerResultTill { get; set; }
 
         public List<string> AggregatorUrls => Config.Value("AggregatorUrls", new List<string>());
-        public bool ValidateAggregatorCertficate => Config.Value("ValidateAggregatorCertificate", true);
+        public bool ValidateAggregatorCertificate => Config.Value("ValidateAggregatorCertificate", true);
         public List<string> SecureHosts => Config.Value("SecureHosts", new List<string>());
         public int AggregatorTimeout => Config.Value("AggregatorTimeout", 30000);
         public bool ForceThreadCulture => Config.Value("ForceThreadCulture", false);

@@ -10,7 +10,6 @@ namespace Aggregator.Agent.Context
     /// tightly bound over its lifespan. For example, the English table must load 
     /// successfully in order for the localized table to load.
     /// </summary>
-    #region Perfmap class code.
     public sealed class PerfMapper
     {
         private static readonly PerfMapper instance = new PerfMapper();
@@ -115,7 +114,6 @@ namespace Aggregator.Agent.Context
                 return table;
             }
         }
-        #endregion Perfmap class code.
 
         private string[] GetCountersValue(string keyName)
         {

@@ -31,7 +31,7 @@ namespace Aggregator.Agent.Services
             BasicAggregatorConfig aggregatorConfig = new BasicAggregatorConfig
             {
                 AggregatorUrls = AgentContext.Current.AggregatorUrls.Randomize(),
-                ValidateCerts = AgentContext.Current.ValidateAggregatorCertficate,
+                ValidateCerts = AgentContext.Current.ValidateAggregatorCertificate,
                 SecureHosts = AgentContext.Current.SecureHosts
             };
             aggregator = new BasicAggregatorService(aggregatorConfig);
